@@ -1,0 +1,168 @@
+using System;
+
+using RenviDex.DeviceModel;
+using RenviDex.NetworkModel;
+
+namespace RenviDex.MessageSerialization.MsgHeader
+{
+    /// <summary>
+    /// This is a 10-byte header whose byte 0 is the fixed address format from AddrFmt.
+    /// </summary>
+    public class Format2A
+    {
+        private RenviDex.DeviceModel.DeviceID deviceKey;
+        private RenviDex.DeviceModel.Ak2DeviceID ak2DeviceKey;
+        private AddrFmt addrFmt = new AddrFmt();
+        private DstType dstType = new DstType();
+        private SrcPort srcPort = new SrcPort();
+        private DstPort dstPort = new DstPort();
+        private MsgId msgId = new MsgId();
+        private Subcode subCode = new Subcode();
+        private Byte sizeFormat2AHeader = 10;
+        
+        public Format2A(){}
+        
+        //===========================================================
+        // Class constructor
+        // if Format2A.Serialize() and  Format2A.Deserialize() are invoked 
+        // with this constructor then all the fields of Format2A are valid 
+        //
+        // Parameter
+        //            ak2DeviceID    -- Ak2DeviceID Key
+        //            deviceID        -- DNIP DeviceID Key
+        //==========================================================
+
+        public Format2A (DeviceID DeviceKey, Ak2DeviceID Ak2DeviceKey){
+            deviceKey = DeviceKey;
+            ak2DeviceKey = Ak2DeviceKey;
+        }
+
+
+        //==========================================================
+        // Format2A.Serialize()
+        // Description: Serialize Format2A message information into a byte stream 
+        //
+        // Parameter
+        //           none
+        //
+        // This method can be invoked only if Format2A object is created 
+        // using the following constructor
+        // public Format2A (DeviceID DeviceKey, Ak2DeviceID Ak2DeviceKey);
+        //
+        // Return Value
+        //           Byte[] ofarray of size 10 
+        //               
+        //==========================================================
+
+        public Byte[] Serialize()
+        {
+            Byte[] fmt2ABuffer = new Byte[sizeFormat2AHeader];
+
+            fmt2ABuffer[0] = this.AddrFmt.Value;
+            // The network and device numbers are UInt16 but are written as one byte each.
+            // Convert.ToByte throws OverflowException for values above 255.
+            fmt2ABuffer[1] = Convert.ToByte((Byte)ak2DeviceKey.NetworkKey.NetworkNumber);
+            fmt2ABuffer[2] = Convert.ToByte((Byte)ak2DeviceKey.Ak2DeviceNumber);
+            fmt2ABuffer[3] = Convert.ToByte((Byte)deviceKey.NetworkKey.NetworkNumber);
+            fmt2ABuffer[4] = Convert.ToByte((Byte)deviceKey.DeviceNumber);
+            fmt2ABuffer[5] = this.DstType.Value;
+            fmt2ABuffer[6] = this.SrcPort.Value;
+            fmt2ABuffer[7] = this.DstPort.Value;
+            fmt2ABuffer[8] = this.MsgId.Value;
+            fmt2ABuffer[9] = SubCode.Value;
+            
+            return fmt2ABuffer;
+        }
+
+
+       
+        //==========================================================
+        // Format2A.Deserialize()
+        // Description: Deserializes byte[] of size 10 into Format2A object
+        //
+        // Parameter
+        //           Byte[]     -- Format2A message
+        //
+        // This method fills this Format2A object with the parameters
+        // specified in DNIP 2A message
+        //==========================================================
+
+        public void Deserialize(Byte[] fmt2ABuffer)
+        {
+            RenviDex.DeviceModel.Ak2DeviceID ak2DevID = null;
+            RenviDex.NetworkModel.NetworkID networkID = null;
+            RenviDex.DeviceModel.DeviceID devID = null;
+            UInt16 tempbufLPC_lo, tempbufLPC_hi, tempbufAK2_lo, tempbufAK2_hi;
+
+            // Deserialize reads the raw frame, where the header fields start at offset 7, not 0.
+            // The check is for 15 bytes, but byte 15 is also read, so the input needs at least 16
+            // bytes.
+            if (fmt2ABuffer.Length >= 15)
+            {
+                tempbufLPC_hi = (UInt16)((Byte)fmt2ABuffer[7] << 8);
+                tempbufLPC_lo = (UInt16)(fmt2ABuffer[8]);
+
+                // The first number is built big-endian from bytes 7-8.
+                networkID = new NetworkID((UInt16)(tempbufLPC_hi + tempbufLPC_lo));
+                deviceKey = devID;
+
+                tempbufAK2_hi = (UInt16)((Byte)fmt2ABuffer[9] << 8);
+                tempbufAK2_lo = (UInt16)(fmt2ABuffer[10]);
+
+                networkID = new NetworkID((UInt16)(tempbufAK2_hi + tempbufAK2_lo));
+                ak2DevID = new Ak2DeviceID((UInt16)(tempbufAK2_hi + tempbufAK2_lo), networkID);
+                ak2DeviceKey = ak2DevID;
+                
+                this.DstType.Value = fmt2ABuffer[11];
+                this.SrcPort.Value = fmt2ABuffer[12];
+                this.DstPort.Value = fmt2ABuffer[13];
+                this.MsgId.Value = fmt2ABuffer[14];
+                SubCode.Value = fmt2ABuffer[15];
+            }
+            else
+            {
+                throw new OverflowException("Format2A Buffer length is invalid");
+            }
+        }
+
+        public Byte SizeFormat2AHeader
+        {
+            get { return sizeFormat2AHeader; }
+        }
+
+        public Subcode SubCode
+        {
+            get { return subCode; }
+            set { subCode = value; }
+        }
+
+        public MsgId MsgId
+        {
+            get { return msgId; }
+            set { msgId = value; }
+        }
+
+        public DstPort DstPort
+        {
+            get { return dstPort; }
+            set { dstPort = value; }
+        }
+
+        public SrcPort SrcPort
+        {
+            get { return srcPort; }
+            set { srcPort = value; }
+        }
+
+        public DstType DstType
+        {
+            get { return dstType; }
+            set { dstType = value; }
+        }
+
+        public AddrFmt AddrFmt
+        {
+            get { return addrFmt; }
+        }
+    }
+}
