@@ -139,17 +139,17 @@ namespace RenviDex
             // VerifyFiles does this for the file checks.
             ProgrammingIsProgress = true;
             m_bExitProgMode = bExitProgMode;
-            m_bHWDetectMode = (int)HardwareMode.DETECT_MODE_DEFAULT;
+            m_bHWDetectMode = (int)DetectMode.ARM9;
             HwType = HardwareType.ARM9;
              
             Mode = mode;
             switch (mode)
             {
-                case (int)FileMode.SERIAL_MODE:
+                case (int)ProMode.SerialMode:
                     if (this.VerifyFiles(m_bHWDetectMode)==false)
                         return false;
                     break;
-                case (int)FileMode.TFTP_MODE:
+                case (int)ProMode.TFTPMode:
                     // Only the address is checked here. StartIPDownload later sends just the first
                     // four bytes of GetAddressBytes, so the address has to be IPv4.
                     if (!IPAddress.TryParse(this.TFTPServerIPAddress, out IPaddr))
@@ -203,24 +203,24 @@ namespace RenviDex
             Mode = mode;
             switch (mode)
             {
-                case (int)FileMode.SERIAL_MODE:
+                case (int)ProMode.SerialMode:
                     // HwDetectMode only matters in serial mode. In TFTP mode m_bHWDetectMode keeps
                     // its previous value, and the worker ignores it.
                     switch (HwDetectMode)
                     {
-                        case (int)HardwareMode.DETECT_MODE_ARM9:
+                        case (int)DetectMode.ARM9:
                             m_bHWDetectMode = HwDetectMode;
                             HwType = HardwareType.ARM9;
                             if (this.VerifyFiles(m_bHWDetectMode) == false)
                                 return false;
                             break;
-                        case (int)HardwareMode.DETECT_MODE_H8:
+                        case (int)DetectMode.H8:
                             m_bHWDetectMode = HwDetectMode;
                             HwType = HardwareType.H8;
                             if (this.VerifyFiles(m_bHWDetectMode) == false)
                                 return false;
                             break;
-                        case (int)HardwareMode.DETECT_MODE_BOTH:
+                        case (int)DetectMode.Detecting:
                             m_bHWDetectMode = HwDetectMode;
                             break;
                         default:
@@ -229,7 +229,7 @@ namespace RenviDex
                             return false;
                     }
                     break;
-                case (int)FileMode.TFTP_MODE:
+                case (int)ProMode.TFTPMode:
                     if (!IPAddress.TryParse(this.TFTPServerIPAddress, out IPaddr))
                     {
                         ProgrammingIsProgress = false;
@@ -247,24 +247,26 @@ namespace RenviDex
         }
 
         /// <summary>
-        /// Stops the serial thread first so no more frames are sent. Then it aborts the worker
-        /// wherever it is, including the endless retry loops. Exceptions are swallowed and the
-        /// result is always true.
+        /// Interrupts the worker wherever it is, including the endless retry loops, and waits for
+        /// it to end. Then it closes the port, so no more frames are sent. Exceptions are swallowed
+        /// and the result is always true.
         /// </summary>
         public bool StopProgramming()
         {
             try
             {
-                this.SerialThread.Stop();
                 if (m_WorkingThread != null)
                 {
                     if (m_WorkingThread.IsAlive)
                     {
-                        // Thread.Abort throws ThreadAbortException inside the worker. Any device
-                        // exchange in progress is cut off mid-step.
-                        m_WorkingThread.Abort();
+                        // Thread.Interrupt throws ThreadInterruptedException in the worker's
+                        // current or next wait. Any device exchange in progress is cut off
+                        // mid-step.
+                        m_WorkingThread.Interrupt();
+                        m_WorkingThread.Join();
                     }
                 }
+                this.SerialThread.Stop();
                 ProgrammingIsProgress = false;
             }
             catch (Exception )
@@ -404,7 +406,7 @@ namespace RenviDex
                     }
                 }
             }
-            catch (Exception )
+            catch (Exception e) when (!(e is ThreadInterruptedException))
             {
             }
             return -1;
@@ -966,7 +968,7 @@ namespace RenviDex
                     }
                 }
             }
-            catch (Exception )
+            catch (Exception e) when (!(e is ThreadInterruptedException))
             {
             }
             return false;
@@ -1493,7 +1495,7 @@ namespace RenviDex
             {
                 switch (HwDetectMode)
                 {
-                    case (int)HardwareMode.DETECT_MODE_ARM9:
+                    case (int)DetectMode.ARM9:
                         m_bHWDetectMode = HwDetectMode;
                         if (!this.VerifyFiles(FileName, ".tgz"))
                         {
@@ -1501,7 +1503,7 @@ namespace RenviDex
                             bOk = false;
                         }
                         break;
-                    case (int)HardwareMode.DETECT_MODE_H8:
+                    case (int)DetectMode.H8:
                         m_bHWDetectMode = HwDetectMode;
                         if (!this.VerifyFiles(FileName, ".a37"))
                         {
@@ -1509,7 +1511,7 @@ namespace RenviDex
                             bOk = false;
                         }
                         break;
-                    case (int)HardwareMode.DETECT_MODE_BOTH:
+                    case (int)DetectMode.Detecting:
                         m_bHWDetectMode = HwDetectMode;
                         break;
                     default:
@@ -1542,7 +1544,7 @@ namespace RenviDex
             // Short pause so the restart request is sent before the port is reconfigured.
             Thread.Sleep(100);
 
-            if (SerialThread.changeMode((int)SendMode.CMD_MODE, B115200, this.PortName) == -1)
+            if (SerialThread.changeMode((int)SendMode.PRO_MODE, B115200, this.PortName) == -1)
             {
                 ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
                 return (int)Error.FAILED;
@@ -1656,7 +1658,7 @@ namespace RenviDex
                     break;
                 }
             }
-            if (SerialThread.changeMode((int)SendMode.CMD_MODE, B115200, this.PortName) == -1)
+            if (SerialThread.changeMode((int)SendMode.PRO_MODE, B115200, this.PortName) == -1)
             {
                 ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
                 return (int)Error.FAILED;
@@ -1673,8 +1675,8 @@ namespace RenviDex
             fileHandler.Mode = true;
             if (fileHandler.ParseFile() != 0)
             {
-                ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
-                
+                ReportError((int)Error.ERROR_PARSE_FILE, "Not able to parse the file");
+                return (int)Error.FAILED;
             }
 
             if (StillNeed2ClearMemory())
@@ -1748,8 +1750,8 @@ namespace RenviDex
             fileHandler.Mode = true;
             if (fileHandler.ParseFile() != 0)
             {
-                ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
-
+                ReportError((int)Error.ERROR_PARSE_FILE, "Not able to parse the file");
+                return (int)Error.FAILED;
             }
 
             if (StillNeed2ClearMemory())
@@ -1818,7 +1820,8 @@ namespace RenviDex
             fileHandler.Mode = true;
             if (fileHandler.ParseFile() != 0)
             {
-                ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
+                ReportError((int)Error.ERROR_PARSE_FILE, "Not able to parse the file");
+                return (int)Error.FAILED;
             }
 
             if (SerialThread.changeMode((int)SendMode.DNIP_1SHOT_MODE, B38400, this.PortName) == -1)
@@ -1833,7 +1836,7 @@ namespace RenviDex
             Thread.Sleep(100);
             
            // The H8 loader listens at 38400. Only ARM9 switches to 115200.
-           if (SerialThread.changeMode((int)SendMode.CMD_MODE, B38400, this.PortName) == -1)
+           if (SerialThread.changeMode((int)SendMode.PRO_MODE, B38400, this.PortName) == -1)
            {
                ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
                return (int)Error.FAILED;
@@ -1965,7 +1968,7 @@ namespace RenviDex
             
             do
             {
-                if (SerialThread.changeMode((int)SendMode.CMD_MODE, B38400, this.PortName) == -1)
+                if (SerialThread.changeMode((int)SendMode.PRO_MODE, B38400, this.PortName) == -1)
                 {
                     ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
                     return 1;
@@ -1979,7 +1982,7 @@ namespace RenviDex
                     return result;
                 }
 
-                if (SerialThread.changeMode((int)SendMode.CMD_MODE, B115200, this.PortName) == -1)
+                if (SerialThread.changeMode((int)SendMode.PRO_MODE, B115200, this.PortName) == -1)
                 {
                     ReportError((int)Error.ERROR_PORT_OPEN, String.Format("Failed opening '{0}' ", this.PortName));
                     return 1;
@@ -1998,8 +2001,8 @@ namespace RenviDex
         }
         /// <summary>
         /// Detects the hardware first, then checks the file matching the result. On H8, H8FileName
-        /// replaces FileName for the rest of the run. If the file check fails, result keeps the
-        /// detection value SUCCESS.
+        /// replaces FileName for the rest of the run. If the file check fails, the run fails with
+        /// the file error.
         /// </summary>
         private int ProgrammingBoth()
         {
@@ -2016,6 +2019,7 @@ namespace RenviDex
                 return (int)Error.FAILED;
             }
             PctDone = 6;
+            result = (int)Error.FAILED;
             switch (HwType)
             {
                 case HardwareType.H8:
@@ -2048,53 +2052,60 @@ namespace RenviDex
         private void WorkingThreadFunction()
         {
             int result = (int)Error.FAILED;
-            while (true)
+            try
             {
-                // An infinite wait. The thread only wakes for work or ends through Abort.
-                ManualResetEvent.WaitAny(new ManualResetEvent[] { m_WaitingForWork }, -1, true);
+                while (true)
+                {
+                    // An infinite wait. The thread only wakes for work or ends through Interrupt.
+                    ManualResetEvent.WaitAny(new ManualResetEvent[] { m_WaitingForWork }, -1, true);
 
-                this.SerialThread.Start();
+                    this.SerialThread.Start();
                  
-                ProgrammingIsProgress = true;
-                PctDone = 0;
-                if (Mode == (int)FileMode.SERIAL_MODE)
-                {
-                    switch (m_bHWDetectMode)
+                    ProgrammingIsProgress = true;
+                    PctDone = 0;
+                    if (Mode == (int)ProMode.SerialMode)
                     {
-                        case (int)HardwareMode.DETECT_MODE_ARM9: result = ProgrammingArm();
-                             break;
-                        case (int)HardwareMode.DETECT_MODE_H8: result = ProgrammingH8();
-                             break;
-                        case (int)HardwareMode.DETECT_MODE_BOTH: result = ProgrammingBoth();
-                             break;
-                    }
-                    // result keeps its last value when m_bHWDetectMode matches none of the cases.
-                    if (result == (int)Error.SUCCESS )
-                    {
-                        PctDone = 100; 
-                    }
-                    else
-                    {
-                        msglog.putLogs("Programming the device FAILED");
-                    }
-                }
-                else
-                {
-                    if (ProgrammingTFTP() == (int)Error.SUCCESS)
-                    {
-                        PctDone = 100;
+                        switch (m_bHWDetectMode)
+                        {
+                            case (int)DetectMode.ARM9: result = ProgrammingArm();
+                                 break;
+                            case (int)DetectMode.H8: result = ProgrammingH8();
+                                 break;
+                            case (int)DetectMode.Detecting: result = ProgrammingBoth();
+                                 break;
+                        }
+                        // result keeps its last value when m_bHWDetectMode matches none of the cases.
+                        if (result == (int)Error.SUCCESS )
+                        {
+                            PctDone = 100; 
+                        }
+                        else
+                        {
+                            msglog.putLogs("Programming the device FAILED");
+                        }
                     }
                     else
                     {
-                        msglog.putLogs("Programming the device FAILED");
+                        if (ProgrammingTFTP() == (int)Error.SUCCESS)
+                        {
+                            PctDone = 100;
+                        }
+                        else
+                        {
+                            msglog.putLogs("Programming the device FAILED");
+                        }
                     }
+                   // Reset before the flag is cleared, so a StartProgramming that sees the flag false
+                   // cannot have its new signal erased by this reset.
+                   this.m_WaitingForWork.Reset();
+                   ProgrammingIsProgress = false;
                 }
-               // Reset before the flag is cleared, so a StartProgramming that sees the flag false
-               // cannot have its new signal erased by this reset.
-               this.m_WaitingForWork.Reset();
-               ProgrammingIsProgress = false;
             }
-            
+            catch (ThreadInterruptedException)
+            {
+                // StopProgramming ended the run. A new thread waits for the next start.
+                this.m_WaitingForWork.Reset();
+            }
         }
     }
 }

@@ -78,7 +78,7 @@ namespace RenviDex.HWLayer
                     comport.Close();    //Close the COM port
                 }
             }
-            catch (Exception )
+            catch (Exception e) when (!(e is ThreadInterruptedException))
             {
                 LogComm( "ComPortClose: failed\n");
                 if (commLog != null)
@@ -155,7 +155,7 @@ namespace RenviDex.HWLayer
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ThreadInterruptedException))
             {
                 LogComm("ComPortOpen " + strcomport + "," + baudrate + " : Failed with exception" + e.ToString() + "\n");
                 return -1;
@@ -174,7 +174,7 @@ namespace RenviDex.HWLayer
                 {
                     comport.Open(); //open the port.
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadInterruptedException))
                 {
                     LogComm("ComPortOpen" + strcomport + "," + baudrate + " : Exception Trying again later " + e.ToString() + "\n");
 

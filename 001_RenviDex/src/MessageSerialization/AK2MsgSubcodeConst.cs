@@ -31,5 +31,13 @@ namespace RenviDex.MessageSerialization
         public const int MT_FLASH_ERASURE_STATUS_GET = 0x28;
         public const int MT_FLASH_ERASURE_STATUS_GET_RESP = 0x29;
 
+        // Application requests sent over DNIP while the board runs its application.
+        public const int SendRestartReqSubcode = NV_RESTART_CMD;
+        public const int ClearMemReqSubcode = NV_DEL_ALL_CMD;
+        public const int ClearMemReqSizeOfData = 2;
+        public const int SetVarID = MT_RV;
+        public const int SetVarSizeOfData = 4;
+        public const int VARID_TIMING_DELAY = 0x0001;
+
     }
 }

@@ -53,6 +53,15 @@ namespace RenviDex.TransportLayer
         private DNIP2Protocol serialProtocol = new DNIP2Protocol();
         private PGMProtocol pgmProtocol = new PGMProtocol();
 
+        /// <summary>
+        /// The SendMode a caller queues its message under, the one it set with changeMode:
+        /// pushTxMsg refuses a message built for another mode. FIRST_RETRY is DNIP with ACK and
+        /// retries, SECOND_RETRY DNIP sent once, CMD_RETRY the loader's program-mode frame.
+        /// </summary>
+        public const int FIRST_RETRY = (int)SendMode.DNIP_MODE;
+        public const int SECOND_RETRY = (int)SendMode.DNIP_1SHOT_MODE;
+        public const int CMD_RETRY = (int)SendMode.PRO_MODE;
+
         private void emptyRcvBuf()
         {
             lock (lockDataBuff)
@@ -158,22 +167,13 @@ namespace RenviDex.TransportLayer
             {
                 try
                 {
+                    // Only the port is closed. The send and receive threads live on idle, and
+                    // Start reuses them.
                     do
                     {
                         ret = m_SerialPort.ComPortClose();
                         iterateWaitOpen++;
                     } while (ret == -1 && iterateWaitOpen < 50);
-                    if (m_SerialTxThread != null && m_SerialTxThread.IsAlive)
-                    {
-                        // Abort ends the endless loops; the port is closed first so no send is cut
-                        // off midway with the port still open.
-                        m_SerialTxThread.Abort();
-                    }
-
-                    if (m_SerialRxThread != null && m_SerialRxThread.IsAlive)
-                    {
-                        m_SerialRxThread.Abort();
-                    }
                 }
                 catch (Exception)
                 {
@@ -385,11 +385,13 @@ namespace RenviDex.TransportLayer
                                         }
                                         else
                                         {
-                                            m_lastRxFrameNo = dataList[2];
+                                            m_lastRxFrameNo = dataList[3];
                                             //Store Data in "the Respond Frame List"
                                             pushRxMsg(dataList);
                                             m_ReqMsgList.AskRcvResp = m_lastRxFrameNo;
                                         }
+                                        // A frame that came in the same read follows at once.
+                                        this.processBuffer(pRxBuffer);
                                         break;
                                     }
                                     else

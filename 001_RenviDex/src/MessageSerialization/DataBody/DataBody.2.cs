@@ -5,7 +5,7 @@ namespace RenviDex.MessageSerialization.DataBody
     /// <summary>
     /// DataBody class which contains application data.
     /// </summary>
-    public class DataBody
+    public partial class DataBody
     {
         private AppData appData = new AppData();
         private UInt16 sizeOfappDataBody = 516; //516 bytes
