@@ -327,11 +327,15 @@ namespace RenviDex.Tests
         [InlineData("PROGRAM", (int)ProMode.SerialMode, ErrorNo.ProgrammingFailed, "Failed to program the device")]
         [InlineData("UNPACK_STATUS", (int)ProMode.SerialMode, ErrorNo.FailedUnpacking, "Failed to unpack the file")]
         [InlineData("UPLOAD_STATUS", (int)ProMode.TFTPMode, ErrorNo.FailedTFTPDownload, "Failed to download the file via TFTP.")]
+        [InlineData("CLEAR_MEM_STATUS", (int)ProMode.SerialMode, ErrorNo.ClearMemFailed, "Clear Memory Failed.")]
         public void Job8_BoardReportedFailureEndsTheRunWithItsError(string failStep, int mode, ErrorNo expected, string text)
         {
-            using (Line line = new Line(new Board(false, false, failStep)))
+            // The loader erase runs only when the application left the clear request unanswered.
+            bool clearMemory = failStep == "CLEAR_MEM_STATUS";
+            using (Line line = new Line(new Board(false, clearMemory, failStep)))
             {
                 ApplProgrammer app = line.NewApp();
+                app.ClearMemory = clearMemory;
                 app.ProgrammingFileName = line.WriteFile("image.tgz", Line.Bytes(100, 9));
                 app.TFTPServerIPAddress = "127.0.0.1";
                 Assert.True(app.StartProgramming(mode, true));
