@@ -24,6 +24,16 @@ namespace RenviDex.Tests
         public Board Board;
         private readonly Process m_Socat;
 
+        static Line()
+        {
+            // xUnit runs each test on a pool thread that waits out the run, and the test host keeps
+            // another; the port's DataReceived runs on the pool too. With two cores the pool would
+            // add a thread only each half second, too late for detection's 50 ms probes.
+            int workers, ports;
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 8), ports);
+        }
+
         public Line(Board board)
         {
             Folder = Directory.CreateTempSubdirectory("renvidex").FullName;
