@@ -318,6 +318,8 @@ namespace RenviDex.Tests
                 app.ProgrammingFileName = line.WriteFile("image.tgz", Line.Bytes(10, 8));
                 Assert.True(app.StartProgramming(Serial, false));
                 Assert.False(app.StartProgramming(Serial, false));
+                // The refused start leaves the run in progress.
+                Assert.True(app.IsProgramming);
                 WaitFor(app, "Failed to start a new programming, because programming is already in progress.");
                 app.StopProgramming();
             }

@@ -5,8 +5,11 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using RenviDex.DeviceModel;
 using RenviDex.FileHandler;
 using RenviDex.HWLayer;
+using RenviDex.MessageSerialization.MsgHeader;
+using RenviDex.NetworkModel;
 using RenviDex.TransportLayer;
 using Xunit;
 
@@ -51,8 +54,8 @@ namespace RenviDex.Tests
 
             List<byte> buffer = stuffed.Concat(new byte[] { 0x10, 0x1F }).ToList();
             Assert.Equal(frame, dle.DLE_DeStuffing(buffer));
-            // The end byte stays, and so does the frame that follows.
-            Assert.Equal(new byte[] { 0x17, 0x10, 0x1F }, buffer);
+            // The frame goes with its end byte; the frame that follows stays.
+            Assert.Equal(new byte[] { 0x10, 0x1F }, buffer);
         }
 
         [Fact]
@@ -78,6 +81,8 @@ namespace RenviDex.Tests
             Assert.Equal(1, common.CheckCRCListProgram(pgmFrame));
             pgmFrame[6] ^= 1;
             Assert.Equal(0, common.CheckCRCListProgram(pgmFrame));
+            // A frame shorter than its length byte says is refused, not read past its end.
+            Assert.Equal(0, common.CheckCRCListProgram(pgmFrame.Take(6).ToList()));
 
             byte[] ack = { 0x10, 0x1F, 0x06, 0x26, 0, 0, 0x10, 0x17 };
             ushort ackCrc = common.GetCRCDnip(ack, 4);
@@ -94,6 +99,26 @@ namespace RenviDex.Tests
             List<byte> values = Enumerable.Range(0, 108).Select(_ => frameNumber.Value).ToList();
             Assert.Equal(new byte[] { 0x12, 0x13 }, values.Take(2));
             Assert.Equal(new byte[] { 0x7B, 0x11, 0x12 }, values.Skip(105));
+        }
+
+        [Fact]
+        public void HeadersReadBackTheKeysTheyWriteAndRefuseABufferTooShort()
+        {
+            Format0 format0 = new Format0(new DeviceID(3, new NetworkID(4)), new Ak2DeviceID(5, new NetworkID(6)));
+            format0.MsgId.Value = 7;
+            byte[] header0 = format0.Serialize();
+            Format0 read0 = new Format0();
+            read0.Deserialize(header0);
+            Assert.Equal(header0, read0.Serialize());
+
+            Format2A format2A = new Format2A(new DeviceID(8, new NetworkID(9)), new Ak2DeviceID(10, new NetworkID(11)));
+            format2A.SubCode.Value = 12;
+            // Format2A reads its header where a received frame holds it, after the 6-byte DNIP head.
+            byte[] frame = new byte[6].Concat(format2A.Serialize()).ToArray();
+            Format2A read2A = new Format2A();
+            read2A.Deserialize(frame);
+            Assert.Equal(format2A.Serialize(), read2A.Serialize());
+            Assert.Throws<OverflowException>(() => read2A.Deserialize(frame.Take(15).ToArray()));
         }
 
         /// <summary>
@@ -142,7 +167,9 @@ namespace RenviDex.Tests
                 byte[] good = Answer(0x41, 0);
                 byte[] bad = Answer(0x43, 0);
                 bad[4] ^= 0xFF;
-                byte[] noisy = new byte[] { 0x55, 0x17 }.Concat(bad).Concat(good).ToArray();
+                // A DNIP frame whose length field reaches past its end marker is noise too.
+                byte[] overlong = { 0x10, 0x1F, 0x02, 0x12, 0x00, 0x40, 0xAA, 0xBB, 0x10, 0x17 };
+                byte[] noisy = new byte[] { 0x55, 0x17 }.Concat(overlong).Concat(bad).Concat(good).ToArray();
                 device.Write(noisy, 0, noisy.Length);
                 Assert.Equal(new[] { good }, Received(serial, 1));
 
@@ -163,8 +190,16 @@ namespace RenviDex.Tests
                 SerialThread serial = Receiver(line, device);
                 DLEStuff dle = new DLEStuff();
                 DNIP2Protocol dnip = new DNIP2Protocol();
-                dnip.MsgData = Line.Bytes(16, 15);
-                byte[] first = dle.DLE_Stuffing(dnip.Serialize());
+                // The first frame's CRC ends in 0x10, which is stuffed to 10 10 right before 10 17.
+                byte[] first;
+                int seed = 15;
+                do
+                {
+                    dnip.MsgData = Line.Bytes(16, seed++);
+                    first = dnip.Serialize();
+                }
+                while (first[first.Length - 3] != 0x10);
+                first = dle.DLE_Stuffing(first);
                 dnip.MsgData = Line.Bytes(16, 16);
                 byte[] frame = dle.DLE_Stuffing(dnip.Serialize());
                 byte[] both = first.Concat(frame).ToArray();

@@ -13,9 +13,10 @@ namespace RenviDex
             set
             {
                 _askRcvAck = value;
-                // The setter raises the event directly, so with no subscriber attached it throws
-                // NullReferenceException.
-                AskRcvAckChanged(_askRcvAck);
+                // The setter raises the event directly; with no subscriber attached nothing is
+                // called.
+                if (AskRcvAckChanged != null)
+                    AskRcvAckChanged(_askRcvAck);
             }
         }
 
@@ -30,7 +31,8 @@ namespace RenviDex
             set
             {
                 _askRcvResp = value;
-                AskRcvRespChanged(_askRcvResp);
+                if (AskRcvRespChanged != null)
+                    AskRcvRespChanged(_askRcvResp);
             }
         }
     }

@@ -116,11 +116,10 @@ namespace RenviDex
             LastErrorNo = 0;
             LastErrorMsg = "";
             Clock.Stop();
-            // A second call while a run is active clears the in-progress flag and returns false.
-            // The running job is not stopped.
+            // A second call while a run is active returns false and leaves the in-progress flag
+            // set. The running job is not stopped.
             if (ProgrammingIsProgress)
             {
-                ProgrammingIsProgress = false;
                 msglog.putLogs("Failed to start a new programming, because programming is already in progress.");
                 return false;
             }
@@ -183,7 +182,6 @@ namespace RenviDex
             Clock.Stop();
             if (ProgrammingIsProgress)
             {
-                ProgrammingIsProgress = false;
                 msglog.putLogs("Failed to start a new programming, because programming is already in progress.");
                 return false;
             }
@@ -460,6 +458,10 @@ namespace RenviDex
             ak2Message.SizeOfData = ClearMemReqSizeOfData;
             this.serialProtocol.MsgData = ak2Message.Serialize();
 
+            // Resets before sending so that an earlier ack cannot satisfy this wait and a quick ack
+            // to this request is not erased. The second reset leaves the event clear for the next
+            // request.
+            this.m_Ak2AckResponse.Reset();
             // The retry class passed to pushTxMsg follows the send mode, like the restart request,
             // which also uses SECOND_RETRY.
             if (sndmode == SendMode.DNIP_1SHOT_MODE)
@@ -473,9 +475,6 @@ namespace RenviDex
                 timeout = DNIP_TIMEOUT;
             }
 
-            // Resets before waiting so that an earlier ack cannot satisfy this wait. The second
-            // reset leaves the event clear for the next request.
-            this.m_Ak2AckResponse.Reset();
             result = ManualResetEvent.WaitAny(new ManualResetEvent[] { m_Ak2AckResponse }, timeout, true);
             if (result != WaitHandle.WaitTimeout)
             {
@@ -672,14 +671,15 @@ namespace RenviDex
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while (true)
                 {
-                    // The event is also reset inside the loop here, so only a response signalled
-                    // after this point wakes the wait.
-                    m_ProgramResponse.Reset();
                     index = ManualResetEvent.WaitAny(new ManualResetEvent[] { m_ProgramResponse }, APP_TIMEOUT, true);
                     if (index == WaitHandle.WaitTimeout)
                     {
                         break;
                     }
+                    // The event is also reset inside the loop here, after a wake and before the
+                    // queue is drained, so only a response queued after the drain wakes the next
+                    // wait.
+                    m_ProgramResponse.Reset();
                     while ((receiveData = this.SerialThread.popRxMsg()) != null)
                     {
                         if (receiveData[2] == (byte)Response.UPLOAD_ANS)
@@ -1582,9 +1582,8 @@ namespace RenviDex
                 return (int)Error.FAILED;
             }
             msglog.putLogs("TFTP downloading...");
-            // Any BUSY or SUCCESS answer leads to another 300 ms sleep. The loop leaves on SUCCESS
-            // or on -1, when the status request goes unanswered, and unpacking then starts either
-            // way.
+            // Any BUSY or SUCCESS answer leads to another 300 ms sleep. The loop leaves on SUCCESS,
+            // and -1, when the status request goes unanswered, fails the download.
             do
             {
                 result = this.GetIPDownloadStatus();
@@ -1597,7 +1596,7 @@ namespace RenviDex
                     ReportError((int)Error.ERROR_UPLOAD_STATUS, "Failed to download the file via TFTP.");
                     return (int)Error.FAILED;
                 }
-                else if (result == (int)Error.ERROR)
+                else if (result == (int)Error.ERROR || result == -1)
                 {
                     ReportError((int)Error.ERROR_UPLOAD_STATUS, "Failed to download the file via TFTP.");
                     return (int)Error.FAILED;

@@ -176,8 +176,10 @@ namespace RenviDex.FileHandler
             }
             catch (Exception)
             {
-                // Any parse or IO failure returns -1. Segments that were added before the failure
-                // stay in A37DataList.
+                // Any parse or IO failure returns -1 and closes the file. Segments that were added
+                // before the failure stay in A37DataList.
+                if (a37file != null)
+                    a37file.Close();
                 ret = -1;
             }
             return ret;

@@ -50,9 +50,9 @@ namespace RenviDex.HWLayer
                 }
             }
 
-            // If EOF is hit, i points at it and the EOF byte itself stays in pBuffer. Without EOF
-            // the whole buffer is consumed.
-            pBuffer.RemoveRange(0, i); 
+            // If EOF is hit, i points at it and the EOF byte goes with the frame. Without EOF the
+            // whole buffer is consumed.
+            pBuffer.RemoveRange(0, Math.Min(i + 1, pBuffer.Count));
             return buffer;
         }
 

@@ -21,6 +21,9 @@ namespace RenviDex.HWLayer
             int dataSize = (rxBuffer[4] << 8) | rxBuffer[5];
 
             dataSize = dataSize + 10;
+            // So is one shorter than the frame its length field declares.
+            if (rxBuffer.Count < dataSize)
+                return 0;
             UInt16 localCrc;
 
             localCrc = (UInt16)((rxBuffer[dataSize - 4] << 8) | rxBuffer[dataSize - 3]);
@@ -73,6 +76,10 @@ namespace RenviDex.HWLayer
             else
                 dataSize = dataSize + 5;
 
+            // A buffer shorter than the declared frame is rejected.
+            if (rxBuffer.Count < dataSize)
+                return 0;
+
             UInt16 localCrc;
 
             localCrc = (UInt16)((rxBuffer[dataSize - 2] << 8) | rxBuffer[dataSize - 1]);
@@ -112,7 +119,7 @@ namespace RenviDex.HWLayer
             {
                 buffer[i - 2] = pBuffer[i];
             }
-            crc16Val = crc.DniCrc16(buffer, (UInt16)(packSize), 0x0000); // CRC is calculated from payload only
+            crc16Val = crc.DniCrc16(buffer, (UInt16)(packSize - 2), 0x0000); // CRC is calculated from payload only
 
 
             return crc16Val;

@@ -146,7 +146,10 @@ namespace RenviDex.HWLayer
                     try
                     {
                         // Opens in append mode so logs from earlier sessions are kept; a failure
-                        // here only disables logging and does not stop the port from opening.
+                        // here only disables logging and does not stop the port from opening. A
+                        // log left open by an earlier open is closed first.
+                        if (commLog != null)
+                            commLog.Close();
                         commLog = new StreamWriter(commLogPath, true);
                     }
                     catch (Exception )

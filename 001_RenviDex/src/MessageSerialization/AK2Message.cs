@@ -91,7 +91,9 @@ namespace RenviDex.MessageSerialization
                 // header size onward.
                 sizeOfData = msgBuffer[5] - format2A.SizeFormat2AHeader;
                 dataBody = new DataBody.DataBody();
-                if (msgBuffer.Length > format2A.SizeFormat2AHeader)
+                // The declared data must lie within the buffer, after the 6-byte DNIP head and
+                // the header.
+                if (sizeOfData >= 0 && msgBuffer.Length >= format2A.SizeFormat2AHeader + 6 + sizeOfData)
                 {
                     Array.Copy(msgBuffer, format2A.SizeFormat2AHeader+6, dataBuffer, 0, sizeOfData);
                     dataBody.Deserialize(dataBuffer);
@@ -107,7 +109,7 @@ namespace RenviDex.MessageSerialization
                 dataBuffer = new Byte[512 +4];
                 sizeOfData = msgBuffer[5] - format0.SizeFormat0Header;
                 dataBody = new DataBody.DataBody();
-                if (msgBuffer.Length > format0.SizeFormat0Header)
+                if (sizeOfData >= 0 && msgBuffer.Length >= format0.SizeFormat0Header + 6 + sizeOfData)
                 {
                     Array.Copy(msgBuffer, format0.SizeFormat0Header+6, dataBuffer, 0, sizeOfData);                        
                     dataBody.Deserialize(dataBuffer);

@@ -366,9 +366,9 @@ namespace RenviDex.TransportLayer
                         case 2: //Message Type 2
                             for (int i = 2; i < pBuffer.Count; i++)
                             {
-                                // A frame ends at DLE 0x17 only when that DLE is not itself
-                                // preceded by a DLE, because a stuffed DLE appears doubled.
-                                if (pBuffer[i - 2] != 0x10 && pBuffer[i - 1] == 0x10 && pBuffer[i] == 0x17)
+                                // A frame ends at DLE 0x17 only when that DLE is not the second
+                                // of a stuffed pair, because a stuffed DLE appears doubled.
+                                if (pBuffer[i] == 0x17 && IsFrameDle(pBuffer, i))
                                 {
                                     dataList = this.DLE_DeStuffing(pBuffer);
                                     //Verify CRC First
@@ -410,7 +410,7 @@ namespace RenviDex.TransportLayer
                         case 6: //Message Type 6
                             for (int i = 2; i < pBuffer.Count; i++)
                             {
-                                if (pBuffer[i - 2] != 0x10 && pBuffer[i - 1] == 0x10 && pBuffer[i] == 0x17)
+                                if (pBuffer[i] == 0x17 && IsFrameDle(pBuffer, i))
                                 {
                                     dataList = this.DLE_DeStuffing(pBuffer);
                                     // Only an ACK whose CRC checks out and whose number matches
@@ -464,12 +464,27 @@ namespace RenviDex.TransportLayer
                 }
                 else
                 {
-                    // Bytes that start no known frame are dropped one at a time until a header
-                    // lines up.
-                    pBuffer.RemoveAt(0);
+                    // Bytes that start no known frame are dropped, all up to the next DLE or 0x01
+                    // at once, until a header lines up.
+                    int next = pBuffer.FindIndex(1, b => b == 0x10 || b == 0x01);
+                    pBuffer.RemoveRange(0, next < 0 ? pBuffer.Count : next);
                     this.processBuffer(pRxBuffer);
                 }
             }
+        }
+
+        /// <summary>
+        /// True when the byte before index is a DLE of the frame's own and not the second of a
+        /// stuffed pair: the run of DLEs that ends there, after the 10 1F head, is odd.
+        /// </summary>
+        private static bool IsFrameDle(List<byte> pBuffer, int index)
+        {
+            int count = 0;
+            while (index - 1 - count > 1 && pBuffer[index - 1 - count] == 0x10)
+            {
+                count++;
+            }
+            return count % 2 == 1;
         }
         #endregion
 

@@ -92,23 +92,19 @@ namespace RenviDex.MessageSerialization.MsgHeader
             RenviDex.DeviceModel.Ak2DeviceID ak2DevID = null;
             RenviDex.NetworkModel.NetworkID networkID = null;
             RenviDex.DeviceModel.DeviceID devID = null;
-            UInt16 tempbufLPC_lo, tempbufLPC_hi, tempbufAK2_lo, tempbufAK2_hi;
 
-            // The check is for 10 bytes although only bytes 0..7 are read.
-            if (fmt0Buffer.Length >= 10)
+            // Bytes 0..7 are read, the whole header.
+            if (fmt0Buffer.Length >= sizeFormat0Header)
             {
-                tempbufLPC_hi = (UInt16)((Byte)fmt0Buffer[0] << 8);
-                tempbufLPC_lo = (UInt16)(fmt0Buffer[1]);
-
-                networkID = new NetworkID((UInt16)(tempbufLPC_hi + tempbufLPC_lo));
-                deviceKey = devID;
-
-                tempbufAK2_hi = (UInt16)((Byte)fmt0Buffer[2] << 8);
-                tempbufAK2_lo = (UInt16)(fmt0Buffer[3]);
-
-                networkID = new NetworkID((UInt16)(tempbufAK2_hi + tempbufAK2_lo));
-                ak2DevID = new Ak2DeviceID((UInt16)(tempbufAK2_hi + tempbufAK2_lo), networkID);
+                // One byte each, in the order Serialize writes them: the AK2 network and device
+                // numbers, then the DNIP ones.
+                networkID = new NetworkID(fmt0Buffer[0]);
+                ak2DevID = new Ak2DeviceID(fmt0Buffer[1], networkID);
                 ak2DeviceKey = ak2DevID;
+
+                networkID = new NetworkID(fmt0Buffer[2]);
+                devID = new DeviceID(fmt0Buffer[3], networkID);
+                deviceKey = devID;
                 
                 this.SrcPort.Value = fmt0Buffer[4];
                 this.DstPort.Value = fmt0Buffer[5];

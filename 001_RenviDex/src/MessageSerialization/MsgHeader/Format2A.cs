@@ -92,26 +92,20 @@ namespace RenviDex.MessageSerialization.MsgHeader
             RenviDex.DeviceModel.Ak2DeviceID ak2DevID = null;
             RenviDex.NetworkModel.NetworkID networkID = null;
             RenviDex.DeviceModel.DeviceID devID = null;
-            UInt16 tempbufLPC_lo, tempbufLPC_hi, tempbufAK2_lo, tempbufAK2_hi;
 
             // Deserialize reads the raw frame, where the header fields start at offset 7, not 0.
-            // The check is for 15 bytes, but byte 15 is also read, so the input needs at least 16
-            // bytes.
-            if (fmt2ABuffer.Length >= 15)
+            // Byte 15 is the last one read, so the input needs at least 16 bytes.
+            if (fmt2ABuffer.Length >= 16)
             {
-                tempbufLPC_hi = (UInt16)((Byte)fmt2ABuffer[7] << 8);
-                tempbufLPC_lo = (UInt16)(fmt2ABuffer[8]);
-
-                // The first number is built big-endian from bytes 7-8.
-                networkID = new NetworkID((UInt16)(tempbufLPC_hi + tempbufLPC_lo));
-                deviceKey = devID;
-
-                tempbufAK2_hi = (UInt16)((Byte)fmt2ABuffer[9] << 8);
-                tempbufAK2_lo = (UInt16)(fmt2ABuffer[10]);
-
-                networkID = new NetworkID((UInt16)(tempbufAK2_hi + tempbufAK2_lo));
-                ak2DevID = new Ak2DeviceID((UInt16)(tempbufAK2_hi + tempbufAK2_lo), networkID);
+                // One byte each, in the order Serialize writes them: the AK2 network and device
+                // numbers at bytes 7-8, the DNIP ones at bytes 9-10.
+                networkID = new NetworkID(fmt2ABuffer[7]);
+                ak2DevID = new Ak2DeviceID(fmt2ABuffer[8], networkID);
                 ak2DeviceKey = ak2DevID;
+
+                networkID = new NetworkID(fmt2ABuffer[9]);
+                devID = new DeviceID(fmt2ABuffer[10], networkID);
+                deviceKey = devID;
                 
                 this.DstType.Value = fmt2ABuffer[11];
                 this.SrcPort.Value = fmt2ABuffer[12];
