@@ -45,8 +45,8 @@ namespace RenviDex
 
         public bool ClearMemory
         {
-            get { return m_WorkingThread.ClearMemmory; }
-            set { m_WorkingThread.ClearMemmory = value; }
+            get { return m_WorkingThread.ClearMemory; }
+            set { m_WorkingThread.ClearMemory = value; }
         }
 
         public string TFTPServerIPAddress

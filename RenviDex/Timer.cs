@@ -7,14 +7,13 @@ namespace RenviDex
         int timeout;
         Stopwatch time = new Stopwatch();
 
-        public Timer(int timeoutSec)
+        public Timer(int timeoutMilliSec)
         {
-            SetTimeOut(timeoutSec);
+            SetTimeOut(timeoutMilliSec);
         }
 
         /// <summary>
-        /// The value is taken as milliseconds even though the constructor parameter is named in
-        /// seconds. Calling this restarts the stopwatch from zero, so it also serves as a reset.
+        /// Calling this restarts the stopwatch from zero, so it also serves as a reset.
         /// </summary>
         public void SetTimeOut(int timeoutMilliSec)
         {

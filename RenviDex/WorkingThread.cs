@@ -19,7 +19,7 @@ namespace RenviDex
 {
     /// <summary>
     /// Runs one firmware update at a time on a background thread. Set PortName, FileName,
-    /// H8FileName, TFTPServerIPAddress and ClearMemmory before calling StartProgramming. The caller
+    /// H8FileName, TFTPServerIPAddress and ClearMemory before calling StartProgramming. The caller
     /// polls PctDone, LastErrorNo and LastErrorMsg while the work runs.
     /// </summary>
     class WorkingThread : AK2MsgSubcodeConst
@@ -38,7 +38,7 @@ namespace RenviDex
         private  ManualResetEvent m_ProgramResponse;
         private  ManualResetEvent m_WaitingForWork;
         private  ManualResetEvent m_Ak2AckResponse;
-        private csFilehandler fileHandler;
+        private csFileHandler fileHandler;
         public string PortName;
         public bool ClearMem;
         public string FileName;
@@ -58,7 +58,7 @@ namespace RenviDex
         /// Per-package wait and retry count used by SendProgramData. ProgramTheDeviceH8 changes
         /// them for each package, so a value set here only lasts until the next H8 package.
         /// </summary>
-        private int DynacmicTimeout = DNIP_TIMEOUT;
+        private int DynamicTimeout = DNIP_TIMEOUT;
         private int DynamicRetries = 3;
         private NetworkID lclNetID;
         private DeviceID deviceID;
@@ -72,7 +72,7 @@ namespace RenviDex
         private int MaxProcentDownloadingProcess = 0;
         private int MaxProcentUnpackingProcess = 0;
         private bool m_bExitProgMode = false;
-        private int m_bHWDetectMode = 0;
+        private int m_HWDetectMode = 0;
         private IPAddress IPaddr;
 
         public MsgLogging msglog = new MsgLogging();
@@ -83,7 +83,7 @@ namespace RenviDex
             m_ProgramResponse = new ManualResetEvent(false);
             m_Ak2AckResponse = new ManualResetEvent(false);
             m_WaitingForWork = new ManualResetEvent(false);
-            fileHandler = new csFilehandler();
+            fileHandler = new csFileHandler();
             pgmProtocol = new PGMProtocol();
             serialProtocol = new DNIP2Protocol();
             lclNetID = new NetworkID((ushort)0);
@@ -138,14 +138,14 @@ namespace RenviDex
             // VerifyFiles does this for the file checks.
             ProgrammingIsProgress = true;
             m_bExitProgMode = bExitProgMode;
-            m_bHWDetectMode = (int)DetectMode.ARM9;
+            m_HWDetectMode = (int)DetectMode.ARM9;
             HwType = HardwareType.ARM9;
              
             Mode = mode;
             switch (mode)
             {
                 case (int)ProMode.SerialMode:
-                    if (this.VerifyFiles(m_bHWDetectMode)==false)
+                    if (this.VerifyFiles(m_HWDetectMode)==false)
                         return false;
                     break;
                 case (int)ProMode.TFTPMode:
@@ -202,24 +202,24 @@ namespace RenviDex
             switch (mode)
             {
                 case (int)ProMode.SerialMode:
-                    // HwDetectMode only matters in serial mode. In TFTP mode m_bHWDetectMode keeps
+                    // HwDetectMode only matters in serial mode. In TFTP mode m_HWDetectMode keeps
                     // its previous value, and the worker ignores it.
                     switch (HwDetectMode)
                     {
                         case (int)DetectMode.ARM9:
-                            m_bHWDetectMode = HwDetectMode;
+                            m_HWDetectMode = HwDetectMode;
                             HwType = HardwareType.ARM9;
-                            if (this.VerifyFiles(m_bHWDetectMode) == false)
+                            if (this.VerifyFiles(m_HWDetectMode) == false)
                                 return false;
                             break;
                         case (int)DetectMode.H8:
-                            m_bHWDetectMode = HwDetectMode;
+                            m_HWDetectMode = HwDetectMode;
                             HwType = HardwareType.H8;
-                            if (this.VerifyFiles(m_bHWDetectMode) == false)
+                            if (this.VerifyFiles(m_HWDetectMode) == false)
                                 return false;
                             break;
                         case (int)DetectMode.Detecting:
-                            m_bHWDetectMode = HwDetectMode;
+                            m_HWDetectMode = HwDetectMode;
                             break;
                         default:
                             ReportError((int)Error.ERROR_HW_DETECT_MODE_NOT_SUPPORTED, "Dectecting mode is not supported");
@@ -278,7 +278,7 @@ namespace RenviDex
         /// <summary>
         /// Locks on the type object, so all instances share one lock with ProgrammingIsProgress.
         /// </summary>
-        public Boolean ClearMemmory
+        public Boolean ClearMemory
         {
             get
             {
@@ -377,7 +377,7 @@ namespace RenviDex
                 for (i = 0; i < 5; i++)
                 {
                     m_ProgramResponse.Reset();
-                    this.SerialThread.pushTxMsg(SerialThread.FIRST_RETRY, this.serialProtocol.MsgData.ToList());
+                    this.SerialThread.pushTxMsg((int)SendMode.DNIP_MODE, this.serialProtocol.MsgData.ToList());
                     aTimer.SetTimeOut(DNIP_TIMEOUT);
                     while (true)
                     {
@@ -430,7 +430,7 @@ namespace RenviDex
             ak2Message.SizeOfData = 0;
             this.serialProtocol.MsgData = ak2Message.Serialize();
 
-            this.SerialThread.pushTxMsg(SerialThread.SECOND_RETRY, this.serialProtocol.MsgData.ToList());
+            this.SerialThread.pushTxMsg((int)SendMode.DNIP_1SHOT_MODE, this.serialProtocol.MsgData.ToList());
 
             return (int)Error.SUCCESS;
         }
@@ -462,16 +462,14 @@ namespace RenviDex
             // to this request is not erased. The second reset leaves the event clear for the next
             // request.
             this.m_Ak2AckResponse.Reset();
-            // The retry class passed to pushTxMsg follows the send mode, like the restart request,
-            // which also uses SECOND_RETRY.
             if (sndmode == SendMode.DNIP_1SHOT_MODE)
             {
-                this.SerialThread.pushTxMsg(SerialThread.SECOND_RETRY, this.serialProtocol.MsgData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.DNIP_1SHOT_MODE, this.serialProtocol.MsgData.ToList());
                 timeout = 1000;
             }
             else
             {
-                this.SerialThread.pushTxMsg(SerialThread.FIRST_RETRY, this.serialProtocol.MsgData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.DNIP_MODE, this.serialProtocol.MsgData.ToList());
                 timeout = DNIP_TIMEOUT;
             }
 
@@ -501,7 +499,7 @@ namespace RenviDex
             for (retries = 0; retries < 5; retries++)
             {
                 m_ProgramResponse.Reset();
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while(true)
                 {
@@ -529,7 +527,7 @@ namespace RenviDex
             return result;
         }
         /// <summary>
-        /// Polls erase progress. The returned status byte is compared by ClearMemmoryProcess
+        /// Polls erase progress. The returned status byte is compared by ClearMemoryProcess
         /// against SUCCESS and BUSY; -1 means no answer.
         /// </summary>
         private int GetFlashErasureStatus()
@@ -544,7 +542,7 @@ namespace RenviDex
             for (retries = 0; retries < 5; retries++)
             {
                 m_ProgramResponse.Reset();
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while(true)
                 {
@@ -600,7 +598,7 @@ namespace RenviDex
             for (retries = 0; retries < retriesNo; retries++)
             {
                 m_ProgramResponse.Reset();
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
                 aTimer.SetTimeOut(timeOut);
                 while (true)
                 {
@@ -666,7 +664,7 @@ namespace RenviDex
             {
                 m_ProgramResponse.Reset();
 
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
 
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while (true)
@@ -709,11 +707,11 @@ namespace RenviDex
             byte[] receiveData;
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[1];
-            cmData[0] = (byte)ApplicationCommand.UPlOAD_STATUS;            
+            cmData[0] = (byte)ApplicationCommand.UPLOAD_STATUS;            
             for (retries = 0; retries < 5; retries++)
             {
                 m_ProgramResponse.Reset();
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while (true)
                 {
@@ -755,7 +753,7 @@ namespace RenviDex
             {
                 m_ProgramResponse.Reset();
 
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
 
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while (true)
@@ -828,7 +826,7 @@ namespace RenviDex
               
                 m_ProgramResponse.Reset();
                
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
 
                
                 // Cleared so that the reopen result 0 is not mistaken for a device answer when
@@ -870,7 +868,7 @@ namespace RenviDex
             for (retries = 0; retries < 5; retries++)
             {
                 m_ProgramResponse.Reset();
-                this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
 
                 aTimer.SetTimeOut(LOADER_TIMEOUT);
                 while (true)
@@ -901,7 +899,7 @@ namespace RenviDex
         /// Sends one PROGRAM frame: command, then the 32-bit target address big-endian, then the
         /// data. Example: address 500 gives 00 00 01 F4. An empty dataArray gives a bare 5-byte
         /// frame, which the callers use as the end marker. Worst-case wait is DynamicRetries ×
-        /// DynacmicTimeout.
+        /// DynamicTimeout.
         /// </summary>
         private Boolean SendProgramData(byte[] dataArray, Int32 pgmAddress)
         {
@@ -921,12 +919,12 @@ namespace RenviDex
                 for (int retries = 0; retries < DynamicRetries; retries++)
                 {
                     m_ProgramResponse.Reset();
-                    this.SerialThread.pushTxMsg(SerialThread.CMD_RETRY, cmData.ToList());
+                    this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
 
-                    aTimer.SetTimeOut(DynacmicTimeout);
+                    aTimer.SetTimeOut(DynamicTimeout);
                     while (true)
                     {
-                        index = ManualResetEvent.WaitAny(new ManualResetEvent[] { m_ProgramResponse }, DynacmicTimeout, true);
+                        index = ManualResetEvent.WaitAny(new ManualResetEvent[] { m_ProgramResponse }, DynamicTimeout, true);
                         if (index == WaitHandle.WaitTimeout)
                         {
                             break;
@@ -986,21 +984,21 @@ namespace RenviDex
             Int32 byteCounter = 0;
             Int32 byteCount = 0;
             byte[] dataArray;
-            bool bStart = true;
+            bool bOk = true;
             bool bEnd = false;
             Int32 nPackagesCounter = 0;
             // Whole packages only, so a remainder adds no progress step. The guard below avoids
             // dividing by zero for images under 250 bytes.
             Int32 nPackages = (int)(fileHandler.getSize / PACKAGE_SIZE);
 
-            while((totalByteCount >= 0) && (bStart == true) && (bEnd == false))
+            while((totalByteCount >= 0) && (bOk == true) && (bEnd == false))
             {
                 if (totalByteCount >= (PACKAGE_SIZE))
                 {
                     dataArray = new byte[PACKAGE_SIZE];
                     fileHandler.DataBuffer.CopyTo(byteCounter, dataArray, 0, PACKAGE_SIZE);
                     byteCounter += PACKAGE_SIZE;
-                    bStart = SendProgramData(dataArray, pgmAddress);
+                    bOk = SendProgramData(dataArray, pgmAddress);
                     pgmAddress += PACKAGE_SIZE;
                     totalByteCount -= PACKAGE_SIZE;
                     nPackagesCounter++;
@@ -1013,10 +1011,10 @@ namespace RenviDex
                 }
                 else if (totalByteCount == 0)
                 {
-                    if (bStart)
+                    if (bOk)
                     {
                         dataArray = new byte[0];
-                        bStart = SendProgramData(dataArray, pgmAddress);
+                        bOk = SendProgramData(dataArray, pgmAddress);
                     }
                     bEnd = true;
                 }
@@ -1026,7 +1024,7 @@ namespace RenviDex
                     dataArray = new byte[byteCount];
                     fileHandler.DataBuffer.CopyTo(byteCounter, dataArray, 0, byteCount);
                     byteCounter += byteCount;
-                    bStart = SendProgramData(dataArray, pgmAddress);
+                    bOk = SendProgramData(dataArray, pgmAddress);
                     totalByteCount -= byteCount;
                     pgmAddress += byteCount;
                     // Forces the next pass into the zero branch, which sends the end marker and
@@ -1035,7 +1033,7 @@ namespace RenviDex
                 }
              }
                 
-            if (bStart == false)
+            if (bOk == false)
             {
                return (int)Error.FAILED;
             }
@@ -1057,7 +1055,7 @@ namespace RenviDex
             Int32 i;
             uint checksum;
             int pgmAddress;
-            int totalByteCount = 0;
+            int totalPackages = 0;
             Int32 pgmByteCount;
             csA37Data a37Data;
 
@@ -1065,9 +1063,9 @@ namespace RenviDex
             for (i = 0; i < a37dataList.Count; i++)
             {
                 a37Data = a37dataList[i];
-                // This counts packages, not bytes, despite the name. A block spanning addresses
-                // 0..499 gives 499/250 + 1 = 2. It is only the divisor for the progress share.
-                totalByteCount += (a37Data.end_address - a37Data.start_address)/PACKAGE_SIZE + 1;
+                // end_address lies one past the block's last byte, so a block of 300 bytes gives
+                // 300/250 + 1 = 2. It is only the divisor for the progress share.
+                totalPackages += (a37Data.end_address - a37Data.start_address)/PACKAGE_SIZE + 1;
             }
             checksum = 0;
             pgmByteCount = 250;
@@ -1086,12 +1084,12 @@ namespace RenviDex
                     if ((pgmAddress == 0x200000) && (FirstPackageRetries != 5))
                     {
                         DynamicRetries = FirstPackageRetries;
-                        DynacmicTimeout = LOADER_TIMEOUT;
+                        DynamicTimeout = LOADER_TIMEOUT;
                     }
                     else
                     {
                         DynamicRetries = Retries;
-                        DynacmicTimeout = APP_TIMEOUT;
+                        DynamicTimeout = APP_TIMEOUT;
                     }
                     pgmByteCount = 250;
                     if (datalength < pgmByteCount)
@@ -1109,9 +1107,9 @@ namespace RenviDex
                     pgmAddress += pgmByteCount;
                     datalength -= pgmByteCount;
                     packagesCounter++;
-                    if (totalByteCount > 0)
+                    if (totalPackages > 0)
                     {
-                        UpdateDownLoadProcent((int)PgmSequence.STATE_PROGRAM_FIRST_START, (packagesCounter * MaxProcentDownloadingProcess) / totalByteCount);
+                        UpdateDownLoadProcent((int)PgmSequence.STATE_PROGRAM_FIRST_START, (packagesCounter * MaxProcentDownloadingProcess) / totalPackages);
                     }
                 } 
             }
@@ -1228,7 +1226,7 @@ namespace RenviDex
             return this.SendingRestartReq(); 
         }
         /// <summary>
-        /// First contact with the running application. With ClearMemmory set, it sends the
+        /// First contact with the running application. With ClearMemory set, it sends the
         /// clear-memory request instead of the restart request. ClearMemOK becomes true only when
         /// that request is acked, and later steps use it to skip the loader-side erase. OnlyExit
         /// forces the plain restart.
@@ -1236,7 +1234,7 @@ namespace RenviDex
         private int ExitOrClearMemoryProcess(bool OnlyExit)
         {
             int result = -1;
-            if ((ClearMemmory) && (!OnlyExit))
+            if ((ClearMemory) && (!OnlyExit))
             {
                 msglog.putLogs("Clear the memory.");
                 PctDone = 1;
@@ -1277,7 +1275,7 @@ namespace RenviDex
         }
         private bool StillNeed2ClearMemory()
         {
-            if (ClearMemmory && (ClearMemOK == false))
+            if (ClearMemory && (ClearMemOK == false))
             {
                 return true;
             }
@@ -1287,7 +1285,7 @@ namespace RenviDex
         /// Application-side erase for H8 via DNIP. It retries every second with no limit until an
         /// ack arrives, so only StopProgramming can end it otherwise.
         /// </summary>
-        private int ClearH8MemmoryProcess()
+        private int ClearH8MemoryProcess()
         {
             int result = (int)Error.SUCCESS;
 
@@ -1312,7 +1310,7 @@ namespace RenviDex
         /// polls once per second while the device reports BUSY. Any other non-success status,
         /// including -1 for no answer, fails the run.
         /// </summary>
-        private int ClearMemmoryProcess()
+        private int ClearMemoryProcess()
         {
               int result = (int)Error.SUCCESS;
 
@@ -1349,7 +1347,7 @@ namespace RenviDex
         /// Repeats GO until the H8 loader answers, with no upper bound. Every further 30 s it only
         /// logs the reboot hint; it never gives up.
         /// </summary>
-        private int StartdownloadProcess()
+        private int StartDownloadProcess()
         {
             int result = -1;
             int newTimeLimit = 30;
@@ -1496,7 +1494,7 @@ namespace RenviDex
                 switch (HwDetectMode)
                 {
                     case (int)DetectMode.ARM9:
-                        m_bHWDetectMode = HwDetectMode;
+                        m_HWDetectMode = HwDetectMode;
                         if (!this.VerifyFiles(FileName, ".tgz"))
                         {
                             ProgrammingIsProgress = false;
@@ -1504,7 +1502,7 @@ namespace RenviDex
                         }
                         break;
                     case (int)DetectMode.H8:
-                        m_bHWDetectMode = HwDetectMode;
+                        m_HWDetectMode = HwDetectMode;
                         if (!this.VerifyFiles(FileName, ".a37"))
                         {
                             ProgrammingIsProgress = false;
@@ -1512,7 +1510,7 @@ namespace RenviDex
                         }
                         break;
                     case (int)DetectMode.Detecting:
-                        m_bHWDetectMode = HwDetectMode;
+                        m_HWDetectMode = HwDetectMode;
                         break;
                     default:
                         ReportError((int)Error.ERROR_HW_DETECT_MODE_NOT_SUPPORTED, "Dectecting mode is not supported");
@@ -1567,7 +1565,7 @@ namespace RenviDex
             {
                 this.InitMaxProcentDone(0, 0, 98);
             }
-            result = ClearMemmoryProcess();
+            result = ClearMemoryProcess();
             if (result != (int)Error.SUCCESS)
             {
                 return (int)Error.FAILED;
@@ -1690,7 +1688,7 @@ namespace RenviDex
             {
                 this.InitMaxProcentDone(0, 80, 20);
             }
-            result = ClearMemmoryProcess();
+            result = ClearMemoryProcess();
             if (result != (int)Error.SUCCESS)
             {
                 return (int)Error.FAILED;
@@ -1763,7 +1761,7 @@ namespace RenviDex
             {
                 this.InitMaxProcentDone(0, 80, 20);
             }
-            result = ClearMemmoryProcess();
+            result = ClearMemoryProcess();
 
             // Here the clock stops before the result is checked, so a failed erase leaves no timer
             // running.
@@ -1841,7 +1839,7 @@ namespace RenviDex
                return (int)Error.FAILED;
            }
            Thread.Sleep(5);
-            result = this.StartdownloadProcess();
+            result = this.StartDownloadProcess();
 
             if (result != (int)Error.SUCCESS)
             {
@@ -1883,7 +1881,7 @@ namespace RenviDex
                     result = this.SendingRead_Variable();
                 }
                 while ((result != (int)Error.SUCCESS) );
-                this.ClearH8MemmoryProcess();
+                this.ClearH8MemoryProcess();
             }
             ReportError((int)Error.SUCCESS, "Finished");
             return result;
@@ -1929,7 +1927,7 @@ namespace RenviDex
                     result = this.SendingRead_Variable();
                 }
                 while ((result != (int)Error.SUCCESS));
-                this.ClearH8MemmoryProcess();
+                this.ClearH8MemoryProcess();
             }
             ReportError((int)Error.SUCCESS, "Finished");
             return result; 
@@ -2064,7 +2062,7 @@ namespace RenviDex
                     PctDone = 0;
                     if (Mode == (int)ProMode.SerialMode)
                     {
-                        switch (m_bHWDetectMode)
+                        switch (m_HWDetectMode)
                         {
                             case (int)DetectMode.ARM9: result = ProgrammingArm();
                                  break;
@@ -2073,7 +2071,7 @@ namespace RenviDex
                             case (int)DetectMode.Detecting: result = ProgrammingBoth();
                                  break;
                         }
-                        // result keeps its last value when m_bHWDetectMode matches none of the cases.
+                        // result keeps its last value when m_HWDetectMode matches none of the cases.
                         if (result == (int)Error.SUCCESS )
                         {
                             PctDone = 100; 

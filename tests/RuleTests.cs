@@ -28,7 +28,7 @@ namespace RenviDex.Tests
                 byte[] first = Line.Bytes(16, 11);
                 byte[] second = Line.Bytes(16, 12);
                 byte[] apart = Line.Bytes(8, 13);
-                csFilehandler handler = new csFilehandler();
+                csFileHandler handler = new csFileHandler();
                 handler.FileName = line.WriteFile("image.a37", Line.A37((0x200000, first), (0x200010, second), (0x300000, apart)));
                 Assert.Equal(0, handler.ParseFile());
 

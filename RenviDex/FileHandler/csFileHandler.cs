@@ -29,7 +29,7 @@ namespace RenviDex.FileHandler
         }
     }
 
-    class csFilehandler
+    class csFileHandler
     {
         string fileName = "";
         bool mode;

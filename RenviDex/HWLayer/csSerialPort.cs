@@ -269,7 +269,7 @@ namespace RenviDex.HWLayer
 
         private string SendMessageOnPort(byte[] buffer, UInt16 Size)
         {   // Sending byte stream from DNAP protocol layer
-            string strizeOfMsgData = "";
+            string strTxLog = "";
             try
             {
                 if (comport.IsOpen)
@@ -278,14 +278,14 @@ namespace RenviDex.HWLayer
                     // write exception is logged as a formatting error rather than thrown.
                     comport.Write(buffer, 0, buffer.Length);    // Sent!!!
 
-                    strizeOfMsgData = "Tx:" + ByteArrayToHexString(buffer) + "\n";
+                    strTxLog = "Tx:" + ByteArrayToHexString(buffer) + "\n";
                 }
             }
             catch (Exception)
             {
-                strizeOfMsgData = "Not properly formatted buffer \n";
+                strTxLog = "Not properly formatted buffer \n";
             }
-            return strizeOfMsgData;
+            return strTxLog;
         }
 
         private string ByteArrayToHexString(byte[] data)

@@ -9,7 +9,7 @@ namespace RenviDex.MessageSerialization
         PROGRAM = AK2MsgSubcodeConst.MT_PROGRAM_BLOCK,
         UNPACK_STATUS = AK2MsgSubcodeConst.MT_PROGRAM_UNPACK_STATUS_GET,
         UPLOAD = AK2MsgSubcodeConst.MT_START_IP_DOWNLOAD,
-        UPlOAD_STATUS = AK2MsgSubcodeConst.MT_IP_DOWNLOAD_STATUS_GET,
+        UPLOAD_STATUS = AK2MsgSubcodeConst.MT_IP_DOWNLOAD_STATUS_GET,
         ENTER_CMD_MODE = AK2MsgSubcodeConst.MT_ENTER_COMMAND_MODE,
         EXIT_CMD_MODE = AK2MsgSubcodeConst.MT_EXIT_COMMAND_MODE,
         CLEAR_MEM = AK2MsgSubcodeConst.MT_START_FLASH_ERASURE,

@@ -53,15 +53,6 @@ namespace RenviDex.TransportLayer
         private DNIP2Protocol serialProtocol = new DNIP2Protocol();
         private PGMProtocol pgmProtocol = new PGMProtocol();
 
-        /// <summary>
-        /// The SendMode a caller queues its message under, the one it set with changeMode:
-        /// pushTxMsg refuses a message built for another mode. FIRST_RETRY is DNIP with ACK and
-        /// retries, SECOND_RETRY DNIP sent once, CMD_RETRY the loader's program-mode frame.
-        /// </summary>
-        public const int FIRST_RETRY = (int)SendMode.DNIP_MODE;
-        public const int SECOND_RETRY = (int)SendMode.DNIP_1SHOT_MODE;
-        public const int CMD_RETRY = (int)SendMode.PRO_MODE;
-
         private void emptyRcvBuf()
         {
             lock (lockDataBuff)
@@ -80,10 +71,10 @@ namespace RenviDex.TransportLayer
             InitThreads();
         }
 
-        public int SerialComPortOpen(int baurate, String comport)
+        public int SerialComPortOpen(int baudrate, String comport)
         {
             int ret;
-            ret = m_SerialPort.ComPortOpen(baurate, comport);
+            ret = m_SerialPort.ComPortOpen(baudrate, comport);
             return ret;
         }
 
@@ -238,9 +229,9 @@ namespace RenviDex.TransportLayer
                                 for(int i=0; i < 5; i++)
                                 {
                                     m_SerialPort.SendData(Query, (ushort)Query.Length);
-                                    ManualResetEvent[] m_resetWaitPush =
+                                    ManualResetEvent[] waitHandles =
                                            new ManualResetEvent[]{ m_EventWaitAck };
-                                    var waitSignal = WaitHandle.WaitAny(m_resetWaitPush, 1000, true);
+                                    var waitSignal = WaitHandle.WaitAny(waitHandles, 1000, true);
                                     if (waitSignal == WaitHandle.WaitTimeout)
                                     {
                                         continue;
@@ -317,9 +308,9 @@ namespace RenviDex.TransportLayer
         {
             while (true)
             {
-                ManualResetEvent[] m_resetWaitPush =
+                ManualResetEvent[] waitHandles =
                                             new ManualResetEvent[]{ m_EventWaitData };
-                var waitSignal = WaitHandle.WaitAny(m_resetWaitPush, -1, true);
+                var waitSignal = WaitHandle.WaitAny(waitHandles, -1, true);
                 // Reset happens before the buffer is taken, so bytes that arrive during parsing
                 // set the event again and trigger another pass.
                 m_EventWaitData.Reset();
