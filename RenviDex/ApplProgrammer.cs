@@ -15,12 +15,8 @@ namespace RenviDex
             {
                 // The version is reported as major.minor with the minor part zero-padded to two
                 // digits. For example, 1.5 becomes "1.05".
-                System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-
-                AssemblyName Name = asm.GetName();
-                String s = Name.Version.Minor.ToString();
-                String Version = Name.Version.Major + "." + s.PadLeft(2, '0');
-                return Version;
+                Version version = Assembly.GetExecutingAssembly().GetName().Version;
+                return version.Major + "." + version.Minor.ToString().PadLeft(2, '0');
             }
         }
 

@@ -86,10 +86,10 @@ namespace RenviDex
             fileHandler = new csFileHandler();
             pgmProtocol = new PGMProtocol();
             serialProtocol = new DNIP2Protocol();
-            lclNetID = new NetworkID((ushort)0);
-            deviceID = new DeviceID((ushort)0, lclNetID);
-            lclAk2NetID = new NetworkID((ushort)0);
-            ak2DeviceID = new Ak2DeviceID((ushort)0, lclAk2NetID);
+            lclNetID = new NetworkID(0);
+            deviceID = new DeviceID(0, lclNetID);
+            lclAk2NetID = new NetworkID(0);
+            ak2DeviceID = new Ak2DeviceID(0, lclAk2NetID);
             format2A = new Format2A(deviceID, ak2DeviceID);
             // The serial thread raises these callbacks when an ack or a response arrives. The
             // command methods wait on the events they set.
@@ -330,12 +330,10 @@ namespace RenviDex
         /// </summary>
         public void RespRcvCallback(Object aRcvResp)
         {
-            String respObsvr = aRcvResp.ToString();
             m_ProgramResponse.Set();
         }
         public void AckRcvCallback(Object aRcvAck)
         {
-            String ackObsvr = aRcvAck.ToString();
             m_Ak2AckResponse.Set();
         }
         private void ReportError(int errorNo, String errorStr)
@@ -355,10 +353,10 @@ namespace RenviDex
             Int32 index, i;
                        
             format2A.DstType.Value = (byte)AkDeviceType.Peripheral_Controller;
-            format2A.DstPort.Value = (byte)0x01;
-            format2A.SrcPort.Value = (byte)0x02;
+            format2A.DstPort.Value = 0x01;
+            format2A.SrcPort.Value = 0x02;
             format2A.MsgId.Value = 1;
-            format2A.SubCode.Value = (byte)SetVarID;
+            format2A.SubCode.Value = SetVarID;
             byte[] receiveData;
             Timer aTimer = new Timer(10);
 
@@ -419,10 +417,10 @@ namespace RenviDex
         {
             // Send
             format2A.DstType.Value = (byte)AkDeviceType.Peripheral_Controller;
-            format2A.DstPort.Value = (byte)0x07;
-            format2A.SrcPort.Value = (byte)0x07;
+            format2A.DstPort.Value = 0x07;
+            format2A.SrcPort.Value = 0x07;
             format2A.MsgId.Value = 1;
-            format2A.SubCode.Value = (byte)SendRestartReqSubcode;
+            format2A.SubCode.Value = SendRestartReqSubcode;
 
             // No Data
             DataBody dbPayload = new DataBody();
@@ -446,14 +444,14 @@ namespace RenviDex
             int result;
             Int32 timeout = 0;
             format2A.DstType.Value = (byte)AkDeviceType.Peripheral_Controller;
-            format2A.DstPort.Value = (byte)0x45;
-            format2A.SrcPort.Value = (byte)0x46;
+            format2A.DstPort.Value = 0x45;
+            format2A.SrcPort.Value = 0x46;
             format2A.MsgId.Value = 1;
-            format2A.SubCode.Value = (byte)ClearMemReqSubcode;
+            format2A.SubCode.Value = ClearMemReqSubcode;
 
             DataBody dbPayload = new DataBody();
             dbPayload.AppData.Value[0] = 0;
-            dbPayload.AppData.Value[1] = (byte)8;
+            dbPayload.AppData.Value[1] = 8;
             ak2Message = new AK2Message(format2A, dbPayload);
             ak2Message.SizeOfData = ClearMemReqSizeOfData;
             this.serialProtocol.MsgData = ak2Message.Serialize();
@@ -635,7 +633,6 @@ namespace RenviDex
             Int32 retries;
             byte[] receiveData;
             Int32 i = 5;
-            Int32 length;
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[strFile.Length + 5 + 1];
             cmData[0] = (byte)ApplicationCommand.UPLOAD;                    
@@ -645,9 +642,7 @@ namespace RenviDex
             cmData[4] = ip[3];
             try
             {
-                length = strFile.Length;
-                Char[] chrArray = strFile.ToCharArray();
-                foreach (Char ch in chrArray)
+                foreach (Char ch in strFile)
                 {
                     cmData[i] = (byte)ch;
                     i++;
@@ -903,7 +898,7 @@ namespace RenviDex
         /// </summary>
         private Boolean SendProgramData(byte[] dataArray, Int32 pgmAddress)
         {
-            Int32 index, result, sentAddress;
+            Int32 index, sentAddress;
             byte[] receiveData;
             byte[] cmData = new byte[dataArray.Length + 4 + 1];
             Timer aTimer = new Timer(10);
@@ -1179,9 +1174,8 @@ namespace RenviDex
         private void UpdateDownLoadProcent(int state, int SerialProcentdone)
         {
             int Pct = 0;
-            int status = state;
 
-            switch (status)
+            switch (state)
             {
                 case (int)PgmSequence.STATE_CLEAR_MEMORY_START:
                     Pct = PROCENT_PRO_START + SerialProcentdone;
@@ -1207,10 +1201,10 @@ namespace RenviDex
         /// </summary>
         private double CalculateProcenTime(int durationInSec, int maxprocent)
         {
-            double timer = (double)durationInSec;
+            double timer = durationInSec;
             if (maxprocent > 0)
             {
-                timer = timer / (double)maxprocent;
+                timer = timer / maxprocent;
             }
             if (timer < 1.0)
             {
@@ -1320,7 +1314,7 @@ namespace RenviDex
                   result = this.StartFlashErasure((byte)ApplicationCommand.CLEAR_PATTERN);
                   if (result!= (int)Error.SUCCESS)
                   {
-                      ReportError((int)Error.ERROR_CLEAR_MEMORY_FAILED, String.Format("Clear Memory Failed"));
+                      ReportError((int)Error.ERROR_CLEAR_MEMORY_FAILED, "Clear Memory Failed");
                       return (int)Error.FAILED;
                   }
                   msglog.putLogs("Clear Memory process...");
@@ -1576,7 +1570,7 @@ namespace RenviDex
             result = this.StartIPDownload(IPaddr.GetAddressBytes(), this.FileName);
             if (result != (int)Error.SUCCESS)
             {
-                ReportError((int)Error.ERROR_UPLOAD_ANS, String.Format("Device is busy"));
+                ReportError((int)Error.ERROR_UPLOAD_ANS, "Device is busy");
                 return (int)Error.FAILED;
             }
             msglog.putLogs("TFTP downloading...");
@@ -1699,7 +1693,7 @@ namespace RenviDex
             result = this.StartDownload(); 
             if (result != (int)Error.SUCCESS)
             {
-                ReportError((int)Error.ERROR_DLOAD_ANS, String.Format("Device is busy."));
+                ReportError((int)Error.ERROR_DLOAD_ANS, "Device is busy.");
                 return (int)Error.FAILED;
             }
             msglog.putLogs("Downloading...");
@@ -1774,7 +1768,7 @@ namespace RenviDex
             result = this.StartDownload();
             if (result != (int)Error.SUCCESS)
             {
-                ReportError((int)Error.ERROR_DLOAD_ANS, String.Format("Device is busy."));
+                ReportError((int)Error.ERROR_DLOAD_ANS, "Device is busy.");
                 return (int)Error.FAILED;
             }
             msglog.putLogs("Downloading...");
@@ -1843,7 +1837,7 @@ namespace RenviDex
 
             if (result != (int)Error.SUCCESS)
             {
-                ReportError((int)Error.ERROR_DLOAD_ANS, String.Format("Device is busy."));
+                ReportError((int)Error.ERROR_DLOAD_ANS, "Device is busy.");
                 return (int)Error.FAILED;
             }
             

@@ -33,7 +33,6 @@ namespace RenviDex.FileHandler
     {
         string fileName = "";
         bool mode;
-        Stream streamDataInput;
         System.IO.StreamReader a37file;
         List<csA37Data> A37Data;
         List<byte> dataBuffer;
@@ -81,15 +80,8 @@ namespace RenviDex.FileHandler
             int ret=-1;
             try
             {
-                // The stream is opened only to size an array that ReadAllBytes replaces, so the
-                // file is read once through ReadAllBytes.
-                streamDataInput = File.OpenRead(fileName);
-                inputData = new byte[streamDataInput.Length];
-                
                 inputData = File.ReadAllBytes(fileName);
                 dataBuffer.AddRange(inputData);
-
-                streamDataInput.Dispose();
                 ret = 0;
 
             }
@@ -106,8 +98,7 @@ namespace RenviDex.FileHandler
         /// </summary>
         byte ReadXX(string str, int index)
         {
-            string sWork = String.Copy(str);
-            sWork = sWork.Remove(0, index);
+            string sWork = str.Remove(0, index);
             sWork = sWork.Remove(2);
             return Byte.Parse(sWork, System.Globalization.NumberStyles.AllowHexSpecifier);
         }
@@ -117,8 +108,7 @@ namespace RenviDex.FileHandler
         /// </summary>
         int Read3XX(string str, int index)
         {
-            string sWork = String.Copy(str);
-            sWork = sWork.Remove(0, index);
+            string sWork = str.Remove(0, index);
             sWork = sWork.Remove(6);
             return Int32.Parse(sWork, System.Globalization.NumberStyles.AllowHexSpecifier);
         }

@@ -7,17 +7,12 @@ namespace RenviDex.HWLayer
     class csCRC
     {
         /// <summary>
-        /// XOROT is never assigned here, so it stays 0 and the final XOR leaves the CRC unchanged.
-        /// </summary>
-        uint XOROT;
-        /// <summary>
         /// byCnt must not exceed vData.Length or indexing throws; a count of zero or less returns
         /// crcValue truncated to 16 bits. Passing a previous result back as crcValue continues the
         /// CRC over more data.
         /// </summary>
         public ushort DniCrc16(byte[] vData, int byCnt, UInt32 crcValue)
         {
-            byte[] vBuf = vData;
             UInt32 wCrc = crcValue;
             UInt16 bpos = 0;
 
@@ -26,12 +21,12 @@ namespace RenviDex.HWLayer
                 while ((byCnt--) > 0)
                 {
                     // The cast to UInt16 keeps wCrc within 16 bits after every byte.
-                    wCrc = (UInt16)((UInt16)wCrcTable[(((wCrc ^ vBuf[bpos]) & 0xFFu))] ^ (UInt16)(wCrc >> 8));
+                    wCrc = (UInt16)(wCrcTable[(wCrc ^ vData[bpos]) & 0xFFu] ^ (wCrc >> 8));
                     bpos++;
                 }
             }
 
-            return (UInt16)(wCrc ^ XOROT);
+            return (UInt16)wCrc;
         }
 
         private UInt32[] wCrcTable = {

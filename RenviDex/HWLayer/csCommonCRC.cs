@@ -105,7 +105,7 @@ namespace RenviDex.HWLayer
                 buffer[i - 1] = pBuffer[i];
             }
 
-            crc16Val = crc.DniCrc16(buffer, (UInt16)(packSize - 1), 0x0000);
+            crc16Val = crc.DniCrc16(buffer, packSize - 1, 0x0000);
 
             return crc16Val;
         }
@@ -119,7 +119,7 @@ namespace RenviDex.HWLayer
             {
                 buffer[i - 2] = pBuffer[i];
             }
-            crc16Val = crc.DniCrc16(buffer, (UInt16)(packSize - 2), 0x0000); // CRC is calculated from payload only
+            crc16Val = crc.DniCrc16(buffer, packSize - 2, 0x0000); // CRC is calculated from payload only
 
 
             return crc16Val;
@@ -136,7 +136,7 @@ namespace RenviDex.HWLayer
             {
                 buffer[i - 2] = pBuffer[i];
             }
-            crc16Val = crc.DniCrc16(buffer, (UInt16)(packSize - 2), 0x0000); // CRC is calculated from payload only
+            crc16Val = crc.DniCrc16(buffer, packSize - 2, 0x0000); // CRC is calculated from payload only
 
 
             return crc16Val;

@@ -44,31 +44,19 @@ namespace RenviDex.MessageSerialization
         /// </summary>
         public Byte[] Serialize()
         {
-            Byte[] msgBuffer, tempBuffer1, tempBuffer2;
+            Byte[] msgBuffer;
 
             if (format2A != null)
             {
                 msgBuffer = new Byte[format2A.SizeFormat2AHeader + sizeOfData];
-                tempBuffer1 = new Byte[format2A.SizeFormat2AHeader];
-                tempBuffer2 = new Byte[sizeOfData];
-
-                tempBuffer1 = format2A.Serialize();
-                tempBuffer1.CopyTo(msgBuffer, 0);
-
-                tempBuffer2 = dataBody.Serialize();
-                Array.Copy(tempBuffer2, 0, msgBuffer, format2A.SizeFormat2AHeader, sizeOfData);
+                format2A.Serialize().CopyTo(msgBuffer, 0);
+                Array.Copy(dataBody.Serialize(), 0, msgBuffer, format2A.SizeFormat2AHeader, sizeOfData);
             }
             else
             {
                 msgBuffer = new Byte[format0.SizeFormat0Header + sizeOfData];
-                tempBuffer1 = new Byte[format0.SizeFormat0Header];
-                tempBuffer2 = new Byte[sizeOfData];
-
-                tempBuffer1 = format0.Serialize();
-                tempBuffer1.CopyTo(msgBuffer, 0);
-
-                tempBuffer2 = dataBody.Serialize();
-                Array.Copy(tempBuffer2, 0, msgBuffer, format0.SizeFormat0Header, sizeOfData);
+                format0.Serialize().CopyTo(msgBuffer, 0);
+                Array.Copy(dataBody.Serialize(), 0, msgBuffer, format0.SizeFormat0Header, sizeOfData);
             }            
             return msgBuffer;
         }

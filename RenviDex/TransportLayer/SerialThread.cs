@@ -73,16 +73,12 @@ namespace RenviDex.TransportLayer
 
         public int SerialComPortOpen(int baudrate, String comport)
         {
-            int ret;
-            ret = m_SerialPort.ComPortOpen(baudrate, comport);
-            return ret;
+            return m_SerialPort.ComPortOpen(baudrate, comport);
         }
 
         public int SerialComPortReOpen()
         {
-            int ret;
-            ret = m_SerialPort.ComPortReOpen();
-            return ret;
+            return m_SerialPort.ComPortReOpen();
         }
 
         public int SerialComPortClose()
@@ -176,7 +172,6 @@ namespace RenviDex.TransportLayer
          * Called By Serial Thread */
         void verifyAckFrame(object aRcvAck)
         {
-            string st = aRcvAck.ToString();
             // Any ACK that passed the checks in processBuffer releases the waiting sender; the
             // frame number was already matched there.
             m_EventWaitAck.Set();
@@ -255,7 +250,7 @@ namespace RenviDex.TransportLayer
                             case (int)SendMode.PRO_MODE:
                                 pgmProtocol = new PGMProtocol(m_curProcessMsg.ToArray());
                                 // SizeOfData leaves out one byte of the queued message.
-                                pgmProtocol.SizeOfData = m_curProcessMsg.ToArray().Length - 1;
+                                pgmProtocol.SizeOfData = m_curProcessMsg.Count - 1;
 
                                 Query = pgmProtocol.Serialize();
                                 // Stale bytes are cleared before the request so the reply is not

@@ -89,22 +89,13 @@ namespace RenviDex.MessageSerialization.MsgHeader
 
         public new void Deserialize(Byte[] fmt0Buffer)
         {
-            RenviDex.DeviceModel.Ak2DeviceID ak2DevID = null;
-            RenviDex.NetworkModel.NetworkID networkID = null;
-            RenviDex.DeviceModel.DeviceID devID = null;
-
             // Bytes 0..7 are read, the whole header.
             if (fmt0Buffer.Length >= sizeFormat0Header)
             {
                 // One byte each, in the order Serialize writes them: the AK2 network and device
                 // numbers, then the DNIP ones.
-                networkID = new NetworkID(fmt0Buffer[0]);
-                ak2DevID = new Ak2DeviceID(fmt0Buffer[1], networkID);
-                ak2DeviceKey = ak2DevID;
-
-                networkID = new NetworkID(fmt0Buffer[2]);
-                devID = new DeviceID(fmt0Buffer[3], networkID);
-                deviceKey = devID;
+                ak2DeviceKey = new Ak2DeviceID(fmt0Buffer[1], new NetworkID(fmt0Buffer[0]));
+                deviceKey = new DeviceID(fmt0Buffer[3], new NetworkID(fmt0Buffer[2]));
                 
                 this.SrcPort.Value = fmt0Buffer[4];
                 this.DstPort.Value = fmt0Buffer[5];

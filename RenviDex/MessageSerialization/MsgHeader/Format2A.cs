@@ -59,12 +59,12 @@ namespace RenviDex.MessageSerialization.MsgHeader
             Byte[] fmt2ABuffer = new Byte[sizeFormat2AHeader];
 
             fmt2ABuffer[0] = this.AddrFmt.Value;
-            // The network and device numbers are UInt16 but are written as one byte each.
-            // Convert.ToByte throws OverflowException for values above 255.
-            fmt2ABuffer[1] = Convert.ToByte((Byte)ak2DeviceKey.NetworkKey.NetworkNumber);
-            fmt2ABuffer[2] = Convert.ToByte((Byte)ak2DeviceKey.Ak2DeviceNumber);
-            fmt2ABuffer[3] = Convert.ToByte((Byte)deviceKey.NetworkKey.NetworkNumber);
-            fmt2ABuffer[4] = Convert.ToByte((Byte)deviceKey.DeviceNumber);
+            // The network and device numbers are UInt16 but are written as one byte each; only
+            // the low byte is kept.
+            fmt2ABuffer[1] = (Byte)ak2DeviceKey.NetworkKey.NetworkNumber;
+            fmt2ABuffer[2] = (Byte)ak2DeviceKey.Ak2DeviceNumber;
+            fmt2ABuffer[3] = (Byte)deviceKey.NetworkKey.NetworkNumber;
+            fmt2ABuffer[4] = (Byte)deviceKey.DeviceNumber;
             fmt2ABuffer[5] = this.DstType.Value;
             fmt2ABuffer[6] = this.SrcPort.Value;
             fmt2ABuffer[7] = this.DstPort.Value;
@@ -89,23 +89,14 @@ namespace RenviDex.MessageSerialization.MsgHeader
 
         public void Deserialize(Byte[] fmt2ABuffer)
         {
-            RenviDex.DeviceModel.Ak2DeviceID ak2DevID = null;
-            RenviDex.NetworkModel.NetworkID networkID = null;
-            RenviDex.DeviceModel.DeviceID devID = null;
-
             // Deserialize reads the raw frame, where the header fields start at offset 7, not 0.
             // Byte 15 is the last one read, so the input needs at least 16 bytes.
             if (fmt2ABuffer.Length >= 16)
             {
                 // One byte each, in the order Serialize writes them: the AK2 network and device
                 // numbers at bytes 7-8, the DNIP ones at bytes 9-10.
-                networkID = new NetworkID(fmt2ABuffer[7]);
-                ak2DevID = new Ak2DeviceID(fmt2ABuffer[8], networkID);
-                ak2DeviceKey = ak2DevID;
-
-                networkID = new NetworkID(fmt2ABuffer[9]);
-                devID = new DeviceID(fmt2ABuffer[10], networkID);
-                deviceKey = devID;
+                ak2DeviceKey = new Ak2DeviceID(fmt2ABuffer[8], new NetworkID(fmt2ABuffer[7]));
+                deviceKey = new DeviceID(fmt2ABuffer[10], new NetworkID(fmt2ABuffer[9]));
                 
                 this.DstType.Value = fmt2ABuffer[11];
                 this.SrcPort.Value = fmt2ABuffer[12];
