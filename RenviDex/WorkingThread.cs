@@ -372,7 +372,7 @@ namespace RenviDex
 
             try
             {
-                for (i = 0; i < 5; i++)
+                for (i = 0; i < Retries; i++)
                 {
                     m_ProgramResponse.Reset();
                     this.SerialThread.pushTxMsg((int)SendMode.DNIP_MODE, this.serialProtocol.MsgData.ToList());
@@ -494,7 +494,7 @@ namespace RenviDex
             byte[] cmData = new byte[2];
             cmData[0] = (byte)ApplicationCommand.CLEAR_MEM;
             cmData[1] = pattern;
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
                 this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
@@ -537,7 +537,7 @@ namespace RenviDex
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[1];
             cmData[0] = (byte)ApplicationCommand.CLEAR_MEM_STATUS;
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
                 this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
@@ -655,7 +655,7 @@ namespace RenviDex
             }          
             cmData[i] = 0;
 
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
 
@@ -703,7 +703,7 @@ namespace RenviDex
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[1];
             cmData[0] = (byte)ApplicationCommand.UPLOAD_STATUS;            
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
                 this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
@@ -744,7 +744,7 @@ namespace RenviDex
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[1];
             cmData[0] = (byte)ApplicationCommand.UNPACK_STATUS;
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
 
@@ -860,7 +860,7 @@ namespace RenviDex
             Timer aTimer = new Timer(10);
             byte[] cmData = new byte[1];
             cmData[0] = (byte)ApplicationCommand.EXIT_CMD_MODE;
-            for (retries = 0; retries < 5; retries++)
+            for (retries = 0; retries < Retries; retries++)
             {
                 m_ProgramResponse.Reset();
                 this.SerialThread.pushTxMsg((int)SendMode.PRO_MODE, cmData.ToList());
@@ -1063,7 +1063,7 @@ namespace RenviDex
                 totalPackages += (a37Data.end_address - a37Data.start_address)/PACKAGE_SIZE + 1;
             }
             checksum = 0;
-            pgmByteCount = 250;
+            pgmByteCount = PACKAGE_SIZE;
             pgmAddress = 0;
             for (i = 0; i < a37dataList.Count; i++)
             {
@@ -1076,7 +1076,7 @@ namespace RenviDex
                     // The package at 0x200000 gets many short tries, 200 ms each. The other
                     // packages use 5 tries at APP_TIMEOUT. ProgrammingH8 passes 205 and
                     // StartDownloadingH8 passes 200.
-                    if ((pgmAddress == 0x200000) && (FirstPackageRetries != 5))
+                    if ((pgmAddress == 0x200000) && (FirstPackageRetries != Retries))
                     {
                         DynamicRetries = FirstPackageRetries;
                         DynamicTimeout = LOADER_TIMEOUT;
@@ -1086,7 +1086,7 @@ namespace RenviDex
                         DynamicRetries = Retries;
                         DynamicTimeout = APP_TIMEOUT;
                     }
-                    pgmByteCount = 250;
+                    pgmByteCount = PACKAGE_SIZE;
                     if (datalength < pgmByteCount)
                     {
                         pgmByteCount = datalength;
@@ -1545,7 +1545,7 @@ namespace RenviDex
             PctDone = 2;
             this.EnterCommandModeProcess();
             msglog.putLogs("Entered programming mode.");
-            PctDone = 6;
+            PctDone = PROCENT_PRO_START;
 
             if (StillNeed2ClearMemory())
             {
@@ -1660,7 +1660,7 @@ namespace RenviDex
 
             msglog.putLogs("Entered programming mode.");
 
-            PctDone = 6;
+            PctDone = PROCENT_PRO_START;
 
             fileHandler.FileName = this.FileName;
             fileHandler.Mode = true;
@@ -1735,7 +1735,7 @@ namespace RenviDex
 
             msglog.putLogs("Entered programming mode.");
 
-            PctDone = 6;
+            PctDone = PROCENT_PRO_START;
 
             fileHandler.FileName = this.FileName;
             fileHandler.Mode = true;
@@ -1841,7 +1841,7 @@ namespace RenviDex
                 return (int)Error.FAILED;
             }
             
-            PctDone = 6;
+            PctDone = PROCENT_PRO_START;
             msglog.putLogs("Entered programming mode.");
             msglog.putLogs("Start serial download process.");
             // The whole bar after the first 6 % belongs to the download. There is no unpack step
@@ -2009,7 +2009,7 @@ namespace RenviDex
             {
                 return (int)Error.FAILED;
             }
-            PctDone = 6;
+            PctDone = PROCENT_PRO_START;
             result = (int)Error.FAILED;
             switch (HwType)
             {

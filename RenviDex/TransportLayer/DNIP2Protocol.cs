@@ -70,9 +70,9 @@ namespace RenviDex.TransportLayer
             buffer = new byte[sizeOfData + HEADER_SIZE + TAIL_SIZE];
 
             //Constructing the Packet
-            buffer[0] = 0x10;
-            buffer[1] = 0x1F;
-            buffer[2] = 0x02;
+            buffer[0] = DLE;
+            buffer[1] = SOF;
+            buffer[2] = SAD;
             buffer[3] = frameNumber.Value;
             buffer[4] = (byte)(MsgSize >> 8);
             buffer[5] = (byte)(MsgSize & 0x00FF);
@@ -85,8 +85,8 @@ namespace RenviDex.TransportLayer
             buffer[idx++] = (byte)(crc & 0x00FF);
 
             //Filling the Stop bit & CHK in the packet
-            buffer[idx++] = 0x10;
-            buffer[idx] = 0x17;      // last byte
+            buffer[idx++] = DLE;
+            buffer[idx] = EOF;      // last byte
             return buffer;
         }
         /// <summary>

@@ -322,9 +322,9 @@ namespace RenviDex.TransportLayer
          */
         public void SendAck(byte rxFrameNo)
         {
-            // ACK frame: DLE, 0x1F, type 6, frame number, two CRC bytes, DLE, 0x17. The CRC covers
+            // ACK frame: DLE, SOF, type ACK, frame number, two CRC bytes, DLE, EOF. The CRC covers
             // the first 4 bytes and is stored high byte first.
-            byte[] ByteBuffer = new byte[] { 0x10, 0x1F, 0x06, rxFrameNo, 0x00, 0x00, 0x10, 0x17 };
+            byte[] ByteBuffer = new byte[] { DLE, SOF, ACK, rxFrameNo, 0x00, 0x00, DLE, EOF };
             ushort usTransmitSize = 8;
             ushort crc = m_CommonCrc.GetCRCDnip(ByteBuffer, (ushort)(usTransmitSize - 4));
 
@@ -345,16 +345,16 @@ namespace RenviDex.TransportLayer
             // Parsing needs at least 3 bytes; a shorter buffer is kept until more data arrives.
             if (pBuffer.Count > 2)
             {
-                if (pBuffer[0] == 0x10 && pBuffer[1] == 0x1F)
+                if (pBuffer[0] == DLE && pBuffer[1] == SOF)
                 {
                     switch (pBuffer[2])
                     {
-                        case 2: //Message Type 2
+                        case SAD: //Message Type 2
                             for (int i = 2; i < pBuffer.Count; i++)
                             {
                                 // A frame ends at DLE 0x17 only when that DLE is not the second
                                 // of a stuffed pair, because a stuffed DLE appears doubled.
-                                if (pBuffer[i] == 0x17 && IsFrameDle(pBuffer, i))
+                                if (pBuffer[i] == EOF && IsFrameDle(pBuffer, i))
                                 {
                                     dataList = this.DLE_DeStuffing(pBuffer);
                                     //Verify CRC First
@@ -385,7 +385,7 @@ namespace RenviDex.TransportLayer
                                         this.processBuffer(pRxBuffer);
                                     }
                                 }
-                                else if (pBuffer[i - 2] != 0x10 && pBuffer[i - 1] == 0x10 && pBuffer[i] == 0x1F)
+                                else if (pBuffer[i - 2] != DLE && pBuffer[i - 1] == DLE && pBuffer[i] == SOF)
                                 {
                                     //Discard processed data.
                                     pBuffer.RemoveRange(0, i - 1);
@@ -393,10 +393,10 @@ namespace RenviDex.TransportLayer
                                 }
                             }
                             break;
-                        case 6: //Message Type 6
+                        case ACK: //Message Type 6
                             for (int i = 2; i < pBuffer.Count; i++)
                             {
-                                if (pBuffer[i] == 0x17 && IsFrameDle(pBuffer, i))
+                                if (pBuffer[i] == EOF && IsFrameDle(pBuffer, i))
                                 {
                                     dataList = this.DLE_DeStuffing(pBuffer);
                                     // Only an ACK whose CRC checks out and whose number matches
@@ -408,7 +408,7 @@ namespace RenviDex.TransportLayer
                                     }
                                     this.processBuffer(pRxBuffer);
                                 }
-                                else if (i > 2 && pBuffer[i - 2] != 0x10 && pBuffer[i - 1] == 0x10 && pBuffer[i] == 0x1F)
+                                else if (i > 2 && pBuffer[i - 2] != DLE && pBuffer[i - 1] == DLE && pBuffer[i] == SOF)
                                 {
                                     //Discard processed data.
                                     pBuffer.RemoveRange(0, i - 1);
@@ -424,7 +424,7 @@ namespace RenviDex.TransportLayer
                             break;
                     }
                 }
-                else if (pBuffer[0] == 0x01)
+                else if (pBuffer[0] == PSOF)
                 {
                     // Program frame length is the length byte plus 5; an incomplete frame stays
                     // buffered. For example, a length byte of 4 needs 9 bytes.
@@ -452,7 +452,7 @@ namespace RenviDex.TransportLayer
                 {
                     // Bytes that start no known frame are dropped, all up to the next DLE or 0x01
                     // at once, until a header lines up.
-                    int next = pBuffer.FindIndex(1, b => b == 0x10 || b == 0x01);
+                    int next = pBuffer.FindIndex(1, b => b == DLE || b == PSOF);
                     pBuffer.RemoveRange(0, next < 0 ? pBuffer.Count : next);
                     this.processBuffer(pRxBuffer);
                 }
@@ -466,7 +466,7 @@ namespace RenviDex.TransportLayer
         private static bool IsFrameDle(List<byte> pBuffer, int index)
         {
             int count = 0;
-            while (index - 1 - count > 1 && pBuffer[index - 1 - count] == 0x10)
+            while (index - 1 - count > 1 && pBuffer[index - 1 - count] == DLE)
             {
                 count++;
             }
