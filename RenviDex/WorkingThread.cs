@@ -171,7 +171,7 @@ namespace RenviDex
 
         /// <summary>
         /// Same as the two-argument overload, but the caller picks ARM9, H8 or automatic detection.
-        /// With DETECT_MODE_BOTH the file check waits until the hardware is known, in
+        /// With DetectMode.Detecting the file check waits until the hardware is known, in
         /// ProgrammingBoth.
         /// </summary>
         public bool StartProgramming(int mode, bool bExitProgMode, int HwDetectMode)
@@ -1477,8 +1477,8 @@ namespace RenviDex
             return bOk;
         }
         /// <summary>
-        /// ARM9 expects a .tgz file and H8 an .a37 file in FileName. BOTH defers the check until
-        /// the hardware is known.
+        /// ARM9 expects a .tgz file and H8 an .a37 file in FileName. Detecting defers the check
+        /// until the hardware is known.
         /// </summary>
         private bool VerifyFiles(int HwDetectMode)
         {
