@@ -1363,7 +1363,7 @@ namespace RenviDex
 
         /// <summary>
         /// Same endless pattern for the ARM9 loader, with the hint every 50 s. Callers proceed only
-        /// after this returns SUCCESS, or the thread is aborted.
+        /// after this returns SUCCESS, or StopProgramming interrupts the thread.
         /// </summary>
         private int EnterCommandModeProcess()
         {
